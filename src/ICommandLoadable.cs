@@ -1,0 +1,13 @@
+/*
+ * Takes a sequence of script commands and returns whether loading succeeded.
+ */
+using System.Collections.Generic;
+using Calmelia.CanSnifferModel.Annotations;
+
+namespace Calmelia.CanSnifferModel
+{
+    public interface ICommandLoadable
+    {
+        bool LoadCommands(IEnumerable<IScriptCommand> commands);
+    }
+}

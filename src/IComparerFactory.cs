@@ -1,0 +1,13 @@
+/*
+ * Builds an IComparer from filter text plus optional extra arguments.
+ */
+using System.Collections.Generic;
+using Calmelia.CanSnifferModel.Annotations;
+
+namespace Calmelia.CanSnifferModel
+{
+    public interface IComparerFactory
+    {
+        IComparer CreateComparer(string filterForm, params object[] additionalInfo);
+    }
+}

@@ -1,0 +1,12 @@
+/*
+ * A module that is given a FrameCanDataDecorator to act on in Decorate.
+ */
+using Calmelia.CanSnifferModel.Annotations;
+
+namespace Calmelia.CanSnifferModel
+{
+    public interface IFrameCanDataDecoratingModule
+    {
+        void Decorate(FrameCanDataDecorator decorator);
+    }
+}

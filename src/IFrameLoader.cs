@@ -1,0 +1,13 @@
+/*
+ * Creates a FrameLLC from a single line of text.
+ */
+using MPProject.CommunicationClassLibrary;
+using Calmelia.CanSnifferModel.Annotations;
+
+namespace Calmelia.CanSnifferModel
+{
+    public interface IFrameLoader
+    {
+        FrameLLC CreateFrame(string line);
+    }
+}

@@ -1,0 +1,13 @@
+/*
+ * Parses script text into the sequence of commands it describes.
+ */
+using System.Collections.Generic;
+using Calmelia.CanSnifferModel.Annotations;
+
+namespace Calmelia.CanSnifferModel
+{
+    public interface IScriptCommandFactory
+    {
+        IEnumerable<IScriptCommand> CreateCommands(string text);
+    }
+}
