@@ -75,5 +75,32 @@ namespace Calmelia.CanSnifferModel
             } 
         }
 
+        /// <summary>
+        /// Called by Run on each tick. True once TimeInterval ms have passed since the runner
+        /// started or last sent; the time a send comes late is kept in offset and taken off the
+        /// next wait. While the runner is not running, the stopwatch is reset and nothing is due.
+        /// </summary>
+        protected bool IsTimeToSend()
+        {
+            if (!IsRunning)
+            {
+                stopwatch.Reset();
+                return false;
+            }
+            if (!stopwatch.IsRunning)
+            {
+                last_time = 0;
+                offset = 0;
+            }
+            difference = (float)stopwatch.Elapsed.TotalMilliseconds;
+            stopwatch.Restart();
+            last_time += difference;
+            if (last_time + offset < timeInterval)
+                return false;
+            offset = System.Math.Min(last_time + offset - timeInterval, timeInterval);
+            last_time = 0;
+            return true;
+        }
+
     }
 }

@@ -235,7 +235,7 @@ namespace Calmelia.CanSnifferModel
 
 					byte[] frameDataBytes = new byte[7 - shift];
 					Buffer.BlockCopy(dataBytes, 1 + shift, frameDataBytes, 0, 7 - shift);
-					frame = new FrameCanAcknowledge(scp, frameDataBytes, shift == 0 ? SnifferDeviceTypes.X862 : SnifferDeviceTypes.X863);
+					frame = new FrameCanAcknowledge(scp, frameDataBytes, shift == 0 ? SnifferDeviceTypes.PCICAN : SnifferDeviceTypes.SOLROVEL960);
 					bytesTaken = 8;
 					return true;
 				}

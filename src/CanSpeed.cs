@@ -2,7 +2,6 @@
  * Lists the selectable CAN bus bit rates, each with a display label; None shows as "Auto".
  */
 using System.ComponentModel;
-using Calmelia.CanSnifferModel.Annotations;
 
 namespace Calmelia.CanSnifferModel
 {

@@ -1,7 +1,6 @@
 /*
  * Run states for commands and script runners: idle, executing or pausing.
  */
-using Calmelia.CanSnifferModel.Annotations;
 
 namespace Calmelia.CanSnifferModel
 {

@@ -2,7 +2,6 @@
  * Command kinds with fixed numeric codes: Aknowledge is 8, SerialNumber is 24 and Bootloader is
  * 255.
  */
-using Calmelia.CanSnifferModel.Annotations;
 
 namespace Calmelia.CanSnifferModel
 {

@@ -33,7 +33,7 @@ namespace Calmelia.CanSnifferModel
 		#endregion public const variables
 
         #region public methods
-        public FrameCanAcknowledge(byte flag, byte[] data, SnifferDeviceTypes deviceType, bool amended)
+        public FrameCanAcknowledge(byte flag, byte[] data, SnifferDeviceTypes deviceType, bool amended = false)
             : base(flag, data)
         {
             this.DeviceType = deviceType;

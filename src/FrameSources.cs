@@ -1,7 +1,6 @@
 /*
  * Frame direction choices: none, outgoing, incoming, or all.
  */
-using Calmelia.CanSnifferModel.Annotations;
 
 namespace Calmelia.CanSnifferModel
 {

@@ -2,7 +2,6 @@
  * A command that can be started, paused and stopped, exposes its CommandStates value and raises an
  * event for each of these plus Finished.
  */
-using Calmelia.CanSnifferModel.Annotations;
 using System;
 
 namespace Calmelia.CanSnifferModel

@@ -2,7 +2,6 @@
  * Takes a sequence of script commands and returns whether loading succeeded.
  */
 using System.Collections.Generic;
-using Calmelia.CanSnifferModel.Annotations;
 
 namespace Calmelia.CanSnifferModel
 {

@@ -2,7 +2,6 @@
  * Builds an IComparer from filter text plus optional extra arguments.
  */
 using System.Collections.Generic;
-using Calmelia.CanSnifferModel.Annotations;
 
 namespace Calmelia.CanSnifferModel
 {

@@ -1,7 +1,6 @@
 /*
  * A module that is given a FrameCanDataDecorator to act on in Decorate.
  */
-using Calmelia.CanSnifferModel.Annotations;
 
 namespace Calmelia.CanSnifferModel
 {

@@ -2,7 +2,6 @@
  * Creates a FrameLLC from a single line of text.
  */
 using MPProject.CommunicationClassLibrary;
-using Calmelia.CanSnifferModel.Annotations;
 
 namespace Calmelia.CanSnifferModel
 {

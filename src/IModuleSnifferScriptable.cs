@@ -2,7 +2,6 @@
  * Scriptable module with a settable script number and enabled flag, a write-only maximum script
  * number, and a method to send its configuration frame.
  */
-using Calmelia.CanSnifferModel.Annotations;
 
 namespace Calmelia.CanSnifferModel
 {

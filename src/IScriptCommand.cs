@@ -1,7 +1,6 @@
 /*
  * A command with a separate Prepare step, signalled through the Prepared event.
  */
-using Calmelia.CanSnifferModel.Annotations;
 using System;
 
 namespace Calmelia.CanSnifferModel

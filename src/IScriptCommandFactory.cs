@@ -2,7 +2,6 @@
  * Parses script text into the sequence of commands it describes.
  */
 using System.Collections.Generic;
-using Calmelia.CanSnifferModel.Annotations;
 
 namespace Calmelia.CanSnifferModel
 {

@@ -2,7 +2,6 @@
  * Script runner: Start reports success, Stop and Pause control the run, and PrepareNextCommand and
  * StartNextCommand act on single commands, with State readable and PropertyChanged available.
  */
-using Calmelia.CanSnifferModel.Annotations;
 using System.ComponentModel;
 
 namespace Calmelia.CanSnifferModel

@@ -1,7 +1,6 @@
 /*
  * Run fits EventHandler<TimeEventArgs>, so it can subscribe directly to ITimeManagable.Elapsed.
  */
-using Calmelia.CanSnifferModel.Annotations;
 namespace Calmelia.CanSnifferModel
 {
     public interface ISendRunner

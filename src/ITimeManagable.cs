@@ -3,7 +3,6 @@
  * handler.
  */
 using System;
-using Calmelia.CanSnifferModel.Annotations;
 
 namespace Calmelia.CanSnifferModel
 {

@@ -1,7 +1,6 @@
 /*
  * Multi-frame handling modes: none, a defined header, or switched bytes.
  */
-using Calmelia.CanSnifferModel.Annotations;
 
 namespace Calmelia.CanSnifferModel
 {

@@ -3,7 +3,6 @@
  * matches by serial number before port name.
  */
 using System.ComponentModel;
-using Calmelia.CanSnifferModel.Annotations;
 
 namespace Calmelia.CanSnifferModel
 {

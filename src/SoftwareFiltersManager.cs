@@ -15,8 +15,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 
-using Calmelia.Factories;
-
 using MPProject.CommunicationClassLibrary;
 
 namespace Calmelia.CanSnifferModel
@@ -141,7 +139,7 @@ namespace Calmelia.CanSnifferModel
         public IEnumerable<FrameLLC> Filter(IEnumerable<FrameLLC> frames)
         {
             List<FrameLLC> filteredFrames = new List<FrameLLC>(16);
-            // With no comparers, the input sequence is returned unchanged even in AcceptOnly mode.
+            // With no comparers, the input sequence is returned unchanged even in AllowSelected mode.
             // So an active mode with no used filters filters nothing.
             if (comparers.Any())
             {
@@ -169,7 +167,7 @@ namespace Calmelia.CanSnifferModel
                     break;
             }
 
-            // The XOR turns a match into a keep-or-drop decision. In AcceptOnly a matching frame
+            // The XOR turns a match into a keep-or-drop decision. In AllowSelected a matching frame
             // gives true ^ false = true and is kept. In RejectSelected it gives true ^ true =
             // false and is dropped. A non-data frame is therefore kept only under RejectSelected.
             return isEqual ^ (filterType == FilterTypes.RejectSelected);

@@ -17,7 +17,7 @@ namespace Calmelia.CanSnifferModel
 {
     /// <summary>
     /// Maps a boolean mode switch onto the manager's FilterTypes: true means RejectSelected and
-    /// false means AcceptOnly. While no filter is in use, the manager is kept at None.
+    /// false means AllowSelected. While no filter is in use, the manager is kept at None.
     /// </summary>
     public class SoftwareFiltersManagerWithBoolFilterType : INotifyPropertyChanged
     {
@@ -35,7 +35,7 @@ namespace Calmelia.CanSnifferModel
                 if (softwareFilterManager.Filters.Any(x => x.IsUsed))
                     softwareFilterManager.FilterType =
                         filterType ?
-                        FilterTypes.RejectSelected : FilterTypes.AcceptOnly;
+                        FilterTypes.RejectSelected : FilterTypes.AllowSelected;
 
                 NotifyPropertyChange("FilterType");
             }
@@ -64,7 +64,7 @@ namespace Calmelia.CanSnifferModel
         /// <summary>
         /// Brings the manager's mode in line with its filters. If at least one filter is used and
         /// the mode is None, the stored choice is applied. If no filter is used, the mode is reset
-        /// to None. An already active AcceptOnly or RejectSelected mode is left unchanged.
+        /// to None. An already active AllowSelected or RejectSelected mode is left unchanged.
         /// </summary>
         public void Update()
         {
@@ -74,7 +74,7 @@ namespace Calmelia.CanSnifferModel
                 {
                     softwareFilterManager.FilterType =
                         filterType ?
-                        FilterTypes.RejectSelected : FilterTypes.AcceptOnly;
+                        FilterTypes.RejectSelected : FilterTypes.AllowSelected;
 
                 }
             }

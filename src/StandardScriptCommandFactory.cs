@@ -5,7 +5,7 @@
  * send a limited number of times, or cyclic send through a StandardSendRunner hooked to the shared
  * cyclic timer. Each command's interval is the difference between its time value and the previous
  * command's. Lines without a valid operator or frame become EmptyCommand entries, so command
- * positions follow script lines. When the script runner reports Stopped, the runners from the last
+ * positions follow script lines. When the script runner reports that it stopped (State None), the runners from the last
  * parse are unhooked and disposed.
  */
 using System;
@@ -312,14 +312,14 @@ namespace Calmelia.CanSnifferModel
         }
 
         /// <summary>
-        /// Only a State change to Stopped releases runners; other property changes and other states
+        /// Only a State change to None (stopped) releases runners; other property changes and other states
         /// are ignored.
         /// </summary>
         private void OnScriptStopped(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "State")
             {
-                if ((sender is IScriptRunner) && ((sender as IScriptRunner).State == ScriptRunner.States.Stopped))
+                if ((sender is IScriptRunner) && ((sender as IScriptRunner).State == CommandStates.None))
                 {
                     foreach (SendRunner sr in this.sendRunners)
                     {

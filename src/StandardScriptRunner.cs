@@ -6,7 +6,6 @@
  * PrepareNextCommand prepares upcoming commands ahead of time. List, index and state changes all
  * happen under synchObject, and LoadCommands must be called before Start.
  */
-using Calmelia.CanSnifferModel.Interfaces;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -207,7 +206,7 @@ namespace Calmelia.CanSnifferModel
         /// -commandCounter, so index 0 comes next; with Loop off nothing is prepared. An unknown
         /// command is ignored.
         /// </summary>
-        public void PrepareNextCommand(Interfaces.IScriptCommand scriptCommand)
+        public void PrepareNextCommand(IScriptCommand scriptCommand)
         {
             lock (synchObject)
             {
@@ -230,7 +229,7 @@ namespace Calmelia.CanSnifferModel
         /// Only queues the command, so its successor starts on the Run task and the caller returns
         /// at once.
         /// </summary>
-        public void StartNextCommand(Interfaces.IScriptCommand scriptCommand)
+        public void StartNextCommand(IScriptCommand scriptCommand)
         {
             commandQueue.Add(scriptCommand);
         }

@@ -9,7 +9,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MPProject.MPXML;
 using System.IO.Ports;
 
 namespace Calmelia.CanSnifferModel
@@ -17,7 +16,7 @@ namespace Calmelia.CanSnifferModel
     /// <summary>
     /// Extended version of StringConversion. Extension adds methods used for IntervalSender and converts string to byte array of arbitrary length.
     /// </summary>
-    public class StringConversionExtension
+    public static class StringConversionExtension
     {
         /// <summary>
         /// Assign number of digits (numbers) for given number system
@@ -37,7 +36,7 @@ namespace Calmelia.CanSnifferModel
         /// </summary>
         /// <param name="hex"></param>
         /// <returns></returns>
-        public static byte[] StringToByteArray(string hex)
+        public static byte[] StringToByteArray(this string hex)
         {
             
             if (hex == null)
@@ -132,7 +131,7 @@ namespace Calmelia.CanSnifferModel
         /// <param name="hex">Input string</param>
         /// <param name="longHeaderSign">Sign marking a long header</param>
         /// <returns></returns>
-        public static byte[] StringToByteArrayHeader(string hex, char longHeaderSign)
+        public static byte[] StringToByteArrayHeader(this string hex, char longHeaderSign)
         {
             // long header should be described with 4 bytes
             // short header should be described with 2 bytes

@@ -3,7 +3,6 @@
  * from 0 in declaration order.
  */
 using System.ComponentModel;
-using Calmelia.CanSnifferModel.Annotations;
 
 namespace Calmelia.CanSnifferModel
 {

@@ -17,7 +17,6 @@ using System.Management;
 using System.Text.RegularExpressions;
 using System.Threading;
 using MPProject.CommunicationClassLibrary;
-using MPROTO_PCG;
 
 namespace Calmelia.CanSnifferModel
 {
