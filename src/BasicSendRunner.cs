@@ -78,7 +78,8 @@ namespace Calmelia.CanSnifferModel
         /// <summary>
         /// Called by Run on each tick. True once TimeInterval ms have passed since the runner
         /// started or last sent; the time a send comes late is kept in offset and taken off the
-        /// next wait. While the runner is not running, the stopwatch is reset and nothing is due.
+        /// next wait, so the sends keep their period. While the runner is not running, the
+        /// stopwatch is reset and nothing is due.
         /// </summary>
         protected bool IsTimeToSend()
         {
@@ -97,7 +98,8 @@ namespace Calmelia.CanSnifferModel
             last_time += difference;
             if (last_time + offset < timeInterval)
                 return false;
-            offset = System.Math.Min(last_time + offset - timeInterval, timeInterval);
+            // Lateness of a whole interval or more is dropped, so a late tick never sends twice.
+            offset = (last_time + offset - timeInterval) % timeInterval;
             last_time = 0;
             return true;
         }

@@ -61,8 +61,8 @@ namespace Calmelia.CanSnifferModel
             {
                 if (value > 0)
                 {
-                    this.microTimer.Interval = 1000;
-                    this.microTimer.IgnoreEventIfLateBy = 500;
+                    this.microTimer.Interval = value * 1000L;
+                    this.microTimer.IgnoreEventIfLateBy = value * 500L;
                 }
                 else
                 {

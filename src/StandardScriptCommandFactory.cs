@@ -345,7 +345,7 @@ namespace Calmelia.CanSnifferModel
         /// <summary>
         /// Runners from the most recent CreateCommands call, each hooked once to the cyclic timer.
         /// </summary>
-        private List<StandardSendRunner> sendRunners;
+        private List<StandardSendRunner> sendRunners = new List<StandardSendRunner>();
 
         private bool disposed;
     }

@@ -51,6 +51,10 @@ static void *run_timer(void *arg)
 	clock_gettime(CLOCK_MONOTONIC, &due);
 	for (;;) {
 		add_ms(&due, t->delay);
+		/* A periodic timer that fell behind goes on from now instead of catching up. */
+		clock_gettime(CLOCK_MONOTONIC, &now);
+		if (is_before(&due, &now))
+			due = now;
 		while (clock_nanosleep(CLOCK_MONOTONIC, TIMER_ABSTIME, &due, NULL) != 0)
 			;
 		pthread_mutex_lock(&timers_lock);
@@ -61,10 +65,6 @@ static void *run_timer(void *arg)
 		t->callback(t->id, 0, t->user, 0, 0);
 		if (!t->periodic)
 			break;
-		/* A periodic timer that fell behind starts again from now instead of catching up. */
-		clock_gettime(CLOCK_MONOTONIC, &now);
-		if (is_before(&due, &now))
-			due = now;
 	}
 
 	pthread_mutex_lock(&timers_lock);
