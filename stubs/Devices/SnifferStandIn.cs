@@ -69,6 +69,9 @@ namespace StandIns
         public CANSpeed CanSpeed { get; private set; }
         public byte[] SerialNumber { get; private set; }
 
+        /// <summary>
+        /// As device type None it answers nothing.
+        /// </summary>
         public SnifferStandIn(string portName, SnifferDeviceTypes deviceType, byte[] version, CANSpeed canSpeed, byte[] serialNumber = null)
         {
             DeviceType = deviceType;
@@ -149,51 +152,52 @@ namespace StandIns
         /// </summary>
         private void TakeFrames()
         {
+            // The answers to the frames of one read go out in one write, as one answer.
+            List<byte> answers = new List<byte>();
             while (true)
             {
                 int start = buffer.IndexOf(FrameLLC.Synch);
                 if (start < 0)
                 {
                     buffer.Clear();
-                    return;
+                    break;
                 }
                 buffer.RemoveRange(0, start);
                 if (buffer.Count < 2)
-                    return;
+                    break;
                 byte flag = buffer[1];
                 int length = (flag & 0x40) != 0 ? 5 + (flag & 0x0F)
                     : 3 + ((flag & 0x80) != 0 ? 4 : 2) + ((flag & 0x10) != 0 ? 0 : flag & 0x0F);
                 if (buffer.Count < length)
-                    return;
+                    break;
                 byte[] frame = buffer.Take(length).ToArray();
                 buffer.RemoveRange(0, length);
                 lock (synchObject)
                     received.Add(new ReceivedFrame { Bytes = frame, Time = clock.Elapsed.TotalMilliseconds });
                 if ((flag & 0x40) != 0)
-                    Answer(frame[2]);
+                    answers.AddRange(Answer(frame[2]));
             }
+            if (answers.Count > 0)
+                Write(answers.ToArray());
         }
 
-        private void Answer(byte type)
+        /// <summary>
+        /// The answer to a configuration frame of the given type byte; none as device type None.
+        /// </summary>
+        private byte[] Answer(byte type)
         {
+            if (DeviceType == SnifferDeviceTypes.None)
+                return new byte[0];
             if ((type & 0x07) != 0)
             {
                 // A script configuration request: the same type byte, and no settings.
-                Write(Amended(type, new byte[0]));
+                return Amended(type, new byte[0]);
             }
-            else if (type == 0x18)
-            {
-                if (DeviceType == SnifferDeviceTypes.SOLROVEL965)
-                    Write(Amended(0x18, SerialNumber));
-            }
-            else if (DeviceType == SnifferDeviceTypes.SOLROVEL965)
-            {
-                Write(Amended(0x08, new[] { (byte)CanSpeed, (byte)0 }.Concat(Version).ToArray()));
-            }
-            else
-            {
-                Write(new FrameCanAcknowledge(CanSpeed, Version, DeviceType).DataToBeSent);
-            }
+            if (type == 0x18)
+                return DeviceType == SnifferDeviceTypes.SOLROVEL965 ? Amended(0x18, SerialNumber) : new byte[0];
+            if (DeviceType == SnifferDeviceTypes.SOLROVEL965)
+                return Amended(0x08, new[] { (byte)CanSpeed, (byte)0 }.Concat(Version).ToArray());
+            return new FrameCanAcknowledge(CanSpeed, Version, DeviceType).DataToBeSent;
         }
 
         /// <summary>
