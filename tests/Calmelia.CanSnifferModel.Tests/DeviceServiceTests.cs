@@ -1,0 +1,295 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using System.Xml;
+using Calmelia.CanSnifferModel;
+using DFU_Example;
+using MPProject.CommunicationClassLibrary;
+using StandIns;
+using Xunit;
+
+namespace Calmelia.CanSnifferModel.Tests
+{
+    public class DeviceServiceTests
+    {
+        private class Link : IDisposable
+        {
+            public SnifferStandIn Sniffer;
+            public CommonSerialPortCommunication Communication = new CommonSerialPortCommunication(8000);
+            public FrameParser<FrameLLC> Parser = new FrameParser<FrameLLC>(new CanFrameFactory());
+            public FrameLLCSender Sender;
+
+            public Link(string port, SnifferDeviceTypes type)
+            {
+                Sniffer = new SnifferStandIn(port, type, new byte[] { 1 }, CANSpeed.KBPS500);
+                Assert.True(Communication.EstablishCommunication(port, 1000000));
+                Communication.BytesReceivedDeliverer.BytesTransfered += Parser.GetBytes;
+                Sender = new FrameLLCSender(Communication);
+            }
+
+            public List<byte[]> Received
+            {
+                get { return Sniffer.Received.Select(x => x.Bytes).ToList(); }
+            }
+
+            public void Dispose()
+            {
+                Communication.Dispose();
+                Sniffer.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// The caller's script module.
+        /// </summary>
+        private class Scriptable : ISnifferSciptableWithValidation
+        {
+            public bool Valid;
+            public int Sent;
+            public int Validated;
+            public bool Script { get; set; }
+            public byte ScriptNumber { get; set; }
+            public bool IsEnabled { get; set; }
+            public byte MaxScriptNumber { set { } }
+            public void SendConfigurationFrame() { Sent++; }
+            public bool Validate(IEnumerable<FrameLLC> frames) { Validated++; return Valid; }
+        }
+
+        private static byte[] WithCheckSum(params byte[] bytes)
+        {
+            return bytes.Concat(new[] { FrameLLC.CountCheckSum(bytes, 0, bytes.Length - 1) }).ToArray();
+        }
+
+        [Fact]
+        public void DevicesScriptsAreReadBackAndReset()
+        {
+            using (var link = new Link("COM61", SnifferDeviceTypes.SOLROVEL965))
+            {
+                var requester = new SnifferSendingScriptRequester(link.Sender, 3, 2000);
+                link.Parser.FramesReceived += requester.GetFrames;
+                ConfigurationReceivedEventArgs received = null;
+                requester.ConfigurationReceived += (sender, e) => received = e;
+
+                Assert.True(requester.Send());
+                requester.Reset();
+
+                Assert.True(received.Success);
+                Assert.Equal(new byte[] { 0, 1, 2 }, received.FrameList.Select(x => Assert.IsType<FrameIntervalScriptConfiguration>(Assert.Single(x)).ScriptNumber));
+                Assert.True(Wait.Until(() => link.Received.Count == 6));
+                Assert.Equal(Enumerable.Range(0, 3).Select(n => new FrameScriptConfiguration(CommandTypes.IntervalSending, (byte)n).DataToBeSent)
+                    .Concat(Enumerable.Range(0, 3).Select(n => new FrameScriptConfiguration(new byte[0], CommandTypes.IntervalSending, (byte)n, false, false).DataToBeSent)), link.Received);
+            }
+        }
+
+        [Fact]
+        public void SettingsAreGroupedWithTheirResponseAndSilenceEndsTheDownload()
+        {
+            using (var link = new Link("COM62", SnifferDeviceTypes.None))
+            {
+                var requester = new SnifferSendingScriptRequester(link.Sender, 3, 300);
+                link.Parser.FramesReceived += requester.GetFrames;
+                ConfigurationReceivedEventArgs received = null;
+                requester.ConfigurationReceived += (sender, e) => received = e;
+
+                var download = Task.Run(() => requester.Send());
+                Assert.True(Wait.Until(() => link.Received.Count == 1));
+                link.Sniffer.Write(WithCheckSum(0x63, 0x02, 0x10, 0x01, 0x77, 0x66));
+                link.Sniffer.Write(WithCheckSum(0x63, 0x44, 0x01, 0x03, 0xE8, 0x03, 0x00, 0x00));
+                System.Threading.Thread.Sleep(50);
+                link.Sniffer.Write(WithCheckSum(0x63, 0x02, 0x23, 0x01, 0x55, 0x44));
+
+                Assert.False(download.Result);
+                Assert.False(received.Success);
+                var group = Assert.Single(received.FrameList);
+                Assert.Equal(1000u, Assert.IsType<FrameIntervalScriptConfiguration>(group[0]).Interval);
+                Assert.Equal(new byte[] { 0x55, 0x44 }, Assert.IsType<FrameCanData>(group[1]).Data);
+                Assert.Equal(2, group.Count);
+                Assert.Equal(2, link.Received.Count);
+            }
+        }
+
+        [Fact]
+        public void ValidatorReconcilesTheDevicesScriptsWithTheCallers()
+        {
+            using (var link = new Link("COM63", SnifferDeviceTypes.None))
+            {
+                var reported = new List<List<FrameLLC>> {
+                    new List<FrameLLC> { new FrameIntervalScriptConfiguration(0, true, true, 100) },
+                    new List<FrameLLC> { new FrameIntervalScriptConfiguration(1, false, true, 0) },
+                    new List<FrameLLC> { new FrameIntervalScriptConfiguration(2, true, false, 50) },
+                    new List<FrameLLC> { new FrameIntervalScriptConfiguration(3, false, false, 0) },
+                    new List<FrameLLC>(), null };
+                var scriptables = new[] { new Scriptable { ScriptNumber = 0, Valid = true }, new Scriptable { ScriptNumber = 2 }, new Scriptable { ScriptNumber = 5, Valid = true } };
+
+                new SnifferScriptConsistencyValidator(link.Sender).Validate(reported, scriptables);
+
+                Assert.Equal(new[] { 1, 1, 0 }, scriptables.Select(x => x.Validated));
+                Assert.Equal(new[] { 0, 1, 1 }, scriptables.Select(x => x.Sent));
+                Assert.True(Wait.Until(() => link.Received.Count == 1));
+                System.Threading.Thread.Sleep(50);
+                Assert.Equal(new FrameScriptConfiguration(new byte[0], CommandTypes.IntervalSending, 1, false, false).DataToBeSent, Assert.Single(link.Received));
+            }
+        }
+
+        [Fact]
+        public void MultiFrameMessageIsAnswered()
+        {
+            using (var link = new Link("COM64", SnifferDeviceTypes.None))
+            {
+                var manager = new MultiFrameManager(link.Sender);
+                manager.MultiFrameSettings.IsEnabled = true;
+                link.Parser.FramesReceived += manager.GetFrames;
+
+                link.Sniffer.Write(WithCheckSum(0x43, 0x88, 0xF1, 0x30, 0xDA, 0x98, 0x10, 0x14, 0, 0, 0, 0, 0, 0));
+
+                Assert.True(Wait.Until(() => link.Received.Count == 1));
+                Assert.Equal(new FrameCanData(new byte[] { 0x30, 0, 0 }, new byte[] { 0xF1, 0x30, 0xDA, 0x18 }).DataToBeSent, link.Received[0]);
+            }
+        }
+
+        [Fact]
+        public void MultiFrameAnswerRules()
+        {
+            using (var link = new Link("COM65", SnifferDeviceTypes.None))
+            {
+                var settings = new MultiFrameSettings { IsEnabled = true, MultiFrameMode = MultiFrameModes.SwitchBytes, Data = "30 08 0a" };
+                var manager = new MultiFrameManager(link.Sender, settings);
+                Action<FrameLLC> give = frame => manager.GetFrames(null, new FrameReceivedEventArgs<FrameLLC>(new[] { frame }));
+                byte[] header = { 0xF1, 0x30, 0xDA, 0x18 };
+
+                give(new FrameCanData(new byte[] { 0x10, 1, 2, 3, 4, 5, 6, 7 }, header));
+                give(new FrameCanData(new byte[] { 0x10, 1, 2, 3, 4, 5, 6 }, header));
+                give(new FrameCanData(new byte[] { 0x21, 1, 2, 3, 4, 5, 6, 7 }, header));
+                give(new FrameCanAcknowledge(CANSpeed.KBPS500, new byte[] { 1, 2, 3, 4 }, SnifferDeviceTypes.PCICAN));
+                settings.IsEnabled = false;
+                give(new FrameCanData(new byte[] { 0x10, 1, 2, 3, 4, 5, 6, 7 }, header));
+
+                Assert.True(Wait.Until(() => link.Received.Count == 1));
+                System.Threading.Thread.Sleep(50);
+                Assert.Equal(new FrameCanData(new byte[] { 0x30, 0x08, 0x0A }, new byte[] { 0x30, 0xF1, 0xDA, 0x18 }).DataToBeSent, Assert.Single(link.Received));
+            }
+        }
+
+        private static string DfuFile(byte[] image, string signature = "UFD")
+        {
+            string file = Path.GetTempFileName();
+            var suffix = new List<byte> { 0x00, 0x02, 0x11, 0xDF, 0x83, 0x04, 0x1A, 0x01 };
+            suffix.AddRange(Encoding.ASCII.GetBytes(signature));
+            suffix.AddRange(new byte[] { 16, 0, 0, 0, 0 });
+            File.WriteAllBytes(file, image.Concat(suffix).ToArray());
+            return file;
+        }
+
+        [Fact]
+        public void FirmwareIsFlashedIntoTheChosenDevice()
+        {
+            var dfu = new DfuStandIn(new DfuStandIn.Device { DevicePath = "dfu-1", SerialNumber = "A1", Vid = 0x0483, Pid = 0xDF11 },
+                new DfuStandIn.Device { DevicePath = "dfu-2", SerialNumber = "B2", Vid = 0x1234, Pid = 0x0001 });
+            var manager = new BootLoaderManager(dfu, dfu);
+            var percentages = new List<float>();
+            manager.PropertyChanged += (sender, e) => { if (e.PropertyName == "Percentage") lock (percentages) percentages.Add(manager.Percentage); };
+            byte[] image = { 1, 2, 3, 4, 5 };
+            manager.FileName = DfuFile(image);
+
+            manager.ScanDevices();
+            manager.BootProgram(manager.DFUDevices.Single().DevicePath);
+            manager.BootProgram("dfu-1");
+
+            Assert.Equal("A1", manager.DFUDevices.Single().SerialNumber);
+            Assert.True(manager.Loading);
+            Assert.True(Wait.Until(() => !manager.Loading));
+            Assert.True(manager.Success);
+            Assert.False(manager.LoadError);
+            Assert.Equal("Done", manager.CurrentState);
+            Assert.Equal(new[] { 25f, 50f, 75f, 100f }, percentages);
+            Assert.Equal(image, dfu.GetImage("dfu-1"));
+            File.Delete(manager.FileName);
+        }
+
+        [Fact]
+        public void UnknownDevicesAndFilesEndInLoadError()
+        {
+            var dfu = new DfuStandIn(new DfuStandIn.Device { DevicePath = "dfu-1", Vid = 0x0483, Pid = 0xDF11 });
+            var manager = new BootLoaderManager(dfu, dfu);
+            string good = DfuFile(new byte[] { 1 }), bad = DfuFile(new byte[] { 1 }, "XYZ");
+
+            Assert.True(dfu.ParseDFU_File(good, out ushort vid, out ushort pid, out ushort version));
+            Assert.Equal(new[] { 0x0483, 0xDF11, 0x0200 }, new[] { vid, pid, version }.Select(x => (int)x));
+            Assert.False(dfu.ParseDFU_File(bad, out vid, out pid, out version));
+            Assert.False(dfu.ParseDFU_File(good + ".missing", out vid, out pid, out version));
+            foreach (var attempt in new[] { new[] { good, "dfu-9" }, new[] { bad, "dfu-1" } })
+            {
+                manager.FileName = attempt[0];
+                manager.BootProgram(attempt[1]);
+                Assert.True(Wait.Until(() => !manager.Loading));
+                Assert.True(manager.LoadError);
+                Assert.False(manager.Success);
+            }
+            Assert.Null(dfu.GetImage("dfu-1"));
+            File.Delete(good);
+            File.Delete(bad);
+        }
+
+#pragma warning disable CS0612
+        [Fact]
+        public void SettingsAreWrittenAndReadBack()
+        {
+            var settings = new CommunicationSettings(CANSpeed.KBPS250) { TimeStamp = true, SentReturning = true, BlueTooth = true };
+            var tracker = new ConfigurationChangeTracker();
+            var loaded = new CommunicationSettings();
+            loaded.PropertyChanged += tracker.OnConfigurationChanged;
+            var text = new StringBuilder();
+            using (var writer = XmlWriter.Create(text))
+            {
+                writer.WriteStartElement("Parameters");
+                new CommunicationSettingsWithXml(settings).WriteXml(writer);
+                writer.WriteEndElement();
+            }
+            var document = new XmlDocument();
+            document.LoadXml(text.ToString());
+
+            new CommunicationSettingsWithXml(loaded).ReadXml(document.DocumentElement);
+
+            Assert.Equal(new object[] { CANSpeed.KBPS250, true, true, true }, new object[] { loaded.CANSpeed, loaded.TimeStamp, loaded.SentReturning, loaded.BlueTooth });
+            Assert.True(tracker.UnsavedChanges);
+            tracker.OnConfigurationSaved(this, EventArgs.Empty);
+            Assert.False(tracker.UnsavedChanges);
+            document.LoadXml("<Parameters><CommunicationSettings CANSpeed=\"fast\" SentReturning=\"yes\" /></Parameters>");
+            new CommunicationSettingsWithXml(loaded).ReadXml(document.DocumentElement);
+            Assert.Equal(new object[] { CANSpeed.KBPS250, false, true, false }, new object[] { loaded.CANSpeed, loaded.TimeStamp, loaded.SentReturning, loaded.BlueTooth });
+            Assert.True(tracker.UnsavedChanges);
+        }
+#pragma warning restore CS0612
+
+        [Fact]
+        public void TextAndFirstLineAreWrittenAndReadBack()
+        {
+            var saver = new TextXMlSaver("Notes") { Text = "> 10: 123\r\n   \r\n\r\n< 20: 456" };
+            var text = new StringBuilder();
+            using (var writer = XmlWriter.Create(text))
+            {
+                writer.WriteStartElement("Parameters");
+                saver.WriteXml(writer);
+                writer.WriteEndElement();
+            }
+            var document = new XmlDocument();
+            document.LoadXml(text.ToString());
+            var loaded = new TextXMlSaver("Notes") { Text = "before" };
+            string file = Path.GetTempFileName();
+
+            loaded.ReadXml(document.DocumentElement);
+            FirstLineStringWriter.WriteFile(file, "COM7");
+
+            Assert.Equal("> 10: 123\n< 20: 456", loaded.Text.Replace("\r", ""));
+            Assert.True(FirstLineStringWriter.ReadFile(file, out string line));
+            Assert.Equal("COM7", line);
+            File.WriteAllText(file, "");
+            Assert.False(FirstLineStringWriter.ReadFile(file, out line));
+            Assert.False(FirstLineStringWriter.ReadFile(file + ".missing", out line));
+            File.Delete(file);
+        }
+    }
+}
