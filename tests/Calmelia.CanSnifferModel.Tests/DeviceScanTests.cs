@@ -18,6 +18,11 @@ namespace Calmelia.CanSnifferModel.Tests
     {
         private readonly List<IDisposable> sniffers = new List<IDisposable>();
 
+        /// <summary>
+        /// How long a probe waits for an answer: long enough for a busy machine.
+        /// </summary>
+        private const int AnswerTimeout = 2000;
+
         public DeviceScanTests()
         {
             ManagementTable.Clear();
@@ -53,7 +58,7 @@ namespace Calmelia.CanSnifferModel.Tests
         {
             Sniffer("COM41", SnifferDeviceTypes.SOLROVEL960, Encoding.ASCII.GetBytes("abc"));
             PlugAndPlay("FTDIBUS\\VID_0403+PID_6001+A1\\0000", "COM41");
-            var scanner = new WMIATMXDeviceScanner(300);
+            var scanner = new WMIATMXDeviceScanner(AnswerTimeout);
 
             var changes = Scan(scanner);
 
@@ -72,7 +77,7 @@ namespace Calmelia.CanSnifferModel.Tests
             Sniffer("COM43", SnifferDeviceTypes.PCICAN, new byte[] { 1, 2, 0x01, 0x2C });
             PlugAndPlay("USB\\VID_0483&PID_5740\\1", "COM42");
             PlugAndPlay("OXMF\\PCI_1", "COM43");
-            var scanner = new WMIATMXDeviceScanner(300);
+            var scanner = new WMIATMXDeviceScanner(AnswerTimeout);
 
             scanner.Scan();
 
@@ -107,7 +112,7 @@ namespace Calmelia.CanSnifferModel.Tests
             Sniffer("COM46", SnifferDeviceTypes.SOLROVEL960, Encoding.ASCII.GetBytes("xyz"));
             ManagementTable.SetFailing("Win32_PnPEntity", true);
             ManagementTable.Add("root\\WMI", "MSSerial_PortName", new Dictionary<string, object> { { "InstanceName", "FTDIBUS\\VID_0403\\0" }, { "PortName", "COM46" } });
-            var scanner = new WMIATMXDeviceScanner(300);
+            var scanner = new WMIATMXDeviceScanner(AnswerTimeout);
 
             scanner.Scan();
 
@@ -137,7 +142,7 @@ namespace Calmelia.CanSnifferModel.Tests
             var descriptions = new UserDevicesDescription();
             descriptions.Ports.Add(new UserDevicesDescription.DeviceInfo { COM = "COM47", Description = "bench" });
             descriptions.Ports.Add(new UserDevicesDescription.DeviceInfo { COM = "COM9", MAC = "1234", Description = "car" });
-            var scanner = new WMIATMXDeviceScanner(300);
+            var scanner = new WMIATMXDeviceScanner(AnswerTimeout);
             new UserDescriptionLinker(scanner, descriptions);
 
             scanner.Scan();

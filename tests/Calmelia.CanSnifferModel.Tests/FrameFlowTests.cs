@@ -280,10 +280,12 @@ namespace Calmelia.CanSnifferModel.Tests
         {
             var storage = new PageStorage(2);
             new StorageRamSafer<FrameLLC>(storage, 1, (int)250e6);
+            int filed = 0;
+            storage.NewFramesReceived += (sender, e) => Interlocked.Add(ref filed, e.Frames.Count());
 
             storage.GetFrames(null, new FrameReceivedEventArgs<FrameLLC>(Enumerable.Range(0x100, 9).Select(x => (FrameLLC)Can(x))));
 
-            Assert.True(Wait.Until(() => storage.Pages.SelectMany(x => x.Data).Any(x => ((FrameCanData)x).Header[0] == 0x08)));
+            Assert.True(Wait.Until(() => Volatile.Read(ref filed) == 9));
             Assert.Equal(new[] { "106 107", "108" }, storage.Pages.Select(x => Headers(x.Data)));
         }
 
