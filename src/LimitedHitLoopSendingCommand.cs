@@ -6,35 +6,21 @@ namespace Calmelia.CanSnifferModel
 {
     public class LimitedHitLoopSendingCommand : LoopSendingCommand
     {
-        public uint MaxNumberOfHits { get { return this.maxNumberOfHits; } }
-
-        public uint NumberOfHits
-        {
-            get
-            {
-                return this.numberOfHits;
-            }
-            protected set
-            {
-                this.numberOfHits = value;
-                this.NotifyPropertyChange("NumberOfHits");
-            }
-        }
+        public uint MaxNumberOfHits { get; private set; }
 
         private uint numberOfHits;
-        private uint maxNumberOfHits;
 
         public LimitedHitLoopSendingCommand(uint maxNumberOfHits, StandardSendRunner sendRunner, IScriptRunner scriptRunner)
             : base(sendRunner, scriptRunner)
         {
-            this.maxNumberOfHits = maxNumberOfHits;
+            this.MaxNumberOfHits = maxNumberOfHits;
         }
 
         public override void Start()
         {
-            if (this.numberOfHits < this.maxNumberOfHits)
+            if (this.numberOfHits < this.MaxNumberOfHits)
             {
-                this.NumberOfHits++;
+                this.numberOfHits++;
 
                 base.Start();
             }
