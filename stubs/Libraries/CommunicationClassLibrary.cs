@@ -146,6 +146,7 @@ namespace MPProject.CommunicationClassLibrary
     {
         private SerialPort serialPort;
         private int readBufferSize;
+        private object readLock = new object();
         private bool isConnected;
 
         public BytesDeliverer BytesReceivedDeliverer { get; private set; }
@@ -189,21 +190,30 @@ namespace MPProject.CommunicationClassLibrary
             return IsConnected;
         }
 
+        /// <summary>
+        /// The events may come on several threads at once; the lock keeps the bytes in order.
+        /// </summary>
         private void OnDataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             var port = sender as SerialPort;
-            try
+            byte[] bytes;
+            lock (readLock)
             {
-                int count = port.BytesToRead;
-                if (count <= 0)
+                try
+                {
+                    int count = port.BytesToRead;
+                    if (count <= 0)
+                        return;
+                    bytes = new byte[count];
+                    count = port.Read(bytes, 0, count);
+                    bytes = bytes.Take(count).ToArray();
+                }
+                catch (Exception)
+                {
+                    // The port was closed while reading.
                     return;
-                byte[] bytes = new byte[count];
-                count = port.Read(bytes, 0, count);
-                BytesReceivedDeliverer.Deliver(this, bytes.Take(count).ToArray());
-            }
-            catch (Exception)
-            {
-                // The port was closed while reading.
+                }
+                BytesReceivedDeliverer.Deliver(this, bytes);
             }
         }
 

@@ -91,7 +91,7 @@ namespace MicroLibrary
                 }
                 long lateBy = now - next;
                 next += Interval;
-                if (lateBy <= IgnoreEventIfLateBy)
+                if (lateBy <= IgnoreEventIfLateBy && !run.Stopped)
                     MicroTimerElapsed?.Invoke(this, new MicroTimerEventArgs());
             }
         }
