@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Management;
 using System.Text;
-using System.Xml;
 using Calmelia.CanSnifferModel;
 using StandIns;
 using Xunit;
@@ -164,18 +162,13 @@ namespace Calmelia.CanSnifferModel.Tests
             var saver = new UserDevicesDescriptionXMLSaver("Devices");
             saver.UserDeviceDescription.Ports.Add(new UserDevicesDescription.DeviceInfo { COM = "COM3", Description = "Bench" });
             saver.UserDeviceDescription.Ports.Add(new UserDevicesDescription.DeviceInfo { COM = "COM4", MAC = "1234", Description = "Car" });
-            var text = new StringBuilder();
-            using (var writer = XmlWriter.Create(text))
-            {
-                writer.WriteStartElement("Settings");
-                saver.WriteXml(writer);
-                writer.WriteEndElement();
-            }
-            var document = new XmlDocument();
-            document.LoadXml(text.ToString().Replace("</Devices>", "<Elem com=\"COM5\" /></Devices>"));
+            var settings = Xml.Write(saver.WriteXml);
+            var withoutDescription = settings.OwnerDocument.CreateElement("Elem");
+            withoutDescription.SetAttribute("com", "COM5");
+            settings["Devices"].AppendChild(withoutDescription);
 
             var loaded = new UserDevicesDescriptionXMLSaver("Devices");
-            loaded.ReadXml(document.DocumentElement);
+            loaded.ReadXml(settings);
 
             Assert.Equal(new[] { "COM3:Bench:", "COM4:Car:1234" }, loaded.UserDeviceDescription.Ports.Select(x => x.COM + ":" + x.Description + ":" + x.MAC));
         }

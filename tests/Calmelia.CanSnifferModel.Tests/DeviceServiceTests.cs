@@ -30,6 +30,19 @@ namespace Calmelia.CanSnifferModel.Tests
                 Sender = new FrameLLCSender(Communication);
             }
 
+            public ConfigurationReceivedEventArgs Configuration;
+
+            /// <summary>
+            /// A requester of three scripts, wired as a caller wires it.
+            /// </summary>
+            public SnifferSendingScriptRequester Requester(int timeout)
+            {
+                var requester = new SnifferSendingScriptRequester(Sender, 3, timeout);
+                Parser.FramesReceived += requester.GetFrames;
+                requester.ConfigurationReceived += (sender, e) => Configuration = e;
+                return requester;
+            }
+
             public List<byte[]> Received
             {
                 get { return Sniffer.Received.Select(x => x.Bytes).ToList(); }
@@ -68,16 +81,13 @@ namespace Calmelia.CanSnifferModel.Tests
         {
             using (var link = new Link("COM61", SnifferDeviceTypes.SOLROVEL965))
             {
-                var requester = new SnifferSendingScriptRequester(link.Sender, 3, 2000);
-                link.Parser.FramesReceived += requester.GetFrames;
-                ConfigurationReceivedEventArgs received = null;
-                requester.ConfigurationReceived += (sender, e) => received = e;
+                var requester = link.Requester(2000);
 
                 Assert.True(requester.Send());
                 requester.Reset();
 
-                Assert.True(received.Success);
-                Assert.Equal(new byte[] { 0, 1, 2 }, received.FrameList.Select(x => Assert.IsType<FrameIntervalScriptConfiguration>(Assert.Single(x)).ScriptNumber));
+                Assert.True(link.Configuration.Success);
+                Assert.Equal(new byte[] { 0, 1, 2 }, link.Configuration.FrameList.Select(x => Assert.IsType<FrameIntervalScriptConfiguration>(Assert.Single(x)).ScriptNumber));
                 Assert.True(Wait.Until(() => link.Received.Count == 6));
                 Assert.Equal(Enumerable.Range(0, 3).Select(n => new FrameScriptConfiguration(CommandTypes.IntervalSending, (byte)n).DataToBeSent)
                     .Concat(Enumerable.Range(0, 3).Select(n => new FrameScriptConfiguration(new byte[0], CommandTypes.IntervalSending, (byte)n, false, false).DataToBeSent)), link.Received);
@@ -89,10 +99,7 @@ namespace Calmelia.CanSnifferModel.Tests
         {
             using (var link = new Link("COM62", SnifferDeviceTypes.None))
             {
-                var requester = new SnifferSendingScriptRequester(link.Sender, 3, 300);
-                link.Parser.FramesReceived += requester.GetFrames;
-                ConfigurationReceivedEventArgs received = null;
-                requester.ConfigurationReceived += (sender, e) => received = e;
+                var requester = link.Requester(300);
 
                 var download = Task.Run(() => requester.Send());
                 Assert.True(Wait.Until(() => link.Received.Count == 1));
@@ -102,8 +109,8 @@ namespace Calmelia.CanSnifferModel.Tests
                 link.Sniffer.Write(WithCheckSum(0x63, 0x02, 0x23, 0x01, 0x55, 0x44));
 
                 Assert.False(download.Result);
-                Assert.False(received.Success);
-                var group = Assert.Single(received.FrameList);
+                Assert.False(link.Configuration.Success);
+                var group = Assert.Single(link.Configuration.FrameList);
                 Assert.Equal(1000u, Assert.IsType<FrameIntervalScriptConfiguration>(group[0]).Interval);
                 Assert.Equal(new byte[] { 0x55, 0x44 }, Assert.IsType<FrameCanData>(group[1]).Data);
                 Assert.Equal(2, group.Count);
@@ -241,22 +248,15 @@ namespace Calmelia.CanSnifferModel.Tests
             var tracker = new ConfigurationChangeTracker();
             var loaded = new CommunicationSettings();
             loaded.PropertyChanged += tracker.OnConfigurationChanged;
-            var text = new StringBuilder();
-            using (var writer = XmlWriter.Create(text))
-            {
-                writer.WriteStartElement("Parameters");
-                new CommunicationSettingsWithXml(settings).WriteXml(writer);
-                writer.WriteEndElement();
-            }
-            var document = new XmlDocument();
-            document.LoadXml(text.ToString());
+            var written = Xml.Write(new CommunicationSettingsWithXml(settings).WriteXml);
 
-            new CommunicationSettingsWithXml(loaded).ReadXml(document.DocumentElement);
+            new CommunicationSettingsWithXml(loaded).ReadXml(written);
 
             Assert.Equal(new object[] { CANSpeed.KBPS250, true, true, true }, new object[] { loaded.CANSpeed, loaded.TimeStamp, loaded.SentReturning, loaded.BlueTooth });
             Assert.True(tracker.UnsavedChanges);
             tracker.OnConfigurationSaved(this, EventArgs.Empty);
             Assert.False(tracker.UnsavedChanges);
+            var document = new XmlDocument();
             document.LoadXml("<Parameters><CommunicationSettings CANSpeed=\"fast\" SentReturning=\"yes\" /></Parameters>");
             new CommunicationSettingsWithXml(loaded).ReadXml(document.DocumentElement);
             Assert.Equal(new object[] { CANSpeed.KBPS250, false, true, false }, new object[] { loaded.CANSpeed, loaded.TimeStamp, loaded.SentReturning, loaded.BlueTooth });
@@ -268,19 +268,11 @@ namespace Calmelia.CanSnifferModel.Tests
         public void TextAndFirstLineAreWrittenAndReadBack()
         {
             var saver = new TextXMlSaver("Notes") { Text = "> 10: 123\r\n   \r\n\r\n< 20: 456" };
-            var text = new StringBuilder();
-            using (var writer = XmlWriter.Create(text))
-            {
-                writer.WriteStartElement("Parameters");
-                saver.WriteXml(writer);
-                writer.WriteEndElement();
-            }
-            var document = new XmlDocument();
-            document.LoadXml(text.ToString());
+            var written = Xml.Write(saver.WriteXml);
             var loaded = new TextXMlSaver("Notes") { Text = "before" };
             string file = Path.GetTempFileName();
 
-            loaded.ReadXml(document.DocumentElement);
+            loaded.ReadXml(written);
             FirstLineStringWriter.WriteFile(file, "COM7");
 
             Assert.Equal("> 10: 123\n< 20: 456", loaded.Text.Replace("\r", ""));

@@ -3,9 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
-using System.Xml;
 using Calmelia.CanSnifferModel;
 using MPProject.CommunicationClassLibrary;
 using Xunit;
@@ -163,21 +161,13 @@ namespace Calmelia.CanSnifferModel.Tests
             var manager = new FiltersManager();
             new TextToSoftwareFiltersManagerConverter(manager).Update("123;engine\n;7FF;off");
             string file = Path.GetTempFileName();
-            var text = new StringBuilder();
-            using (var writer = XmlWriter.Create(text))
-            {
-                writer.WriteStartElement("Settings");
-                new SoftwareFiltersXmlSaver(manager).WriteXml(writer);
-                writer.WriteEndElement();
-            }
-            var document = new XmlDocument();
-            document.LoadXml(text.ToString());
+            var settings = Xml.Write(new SoftwareFiltersXmlSaver(manager).WriteXml);
 
             new SoftwareFiltersSaving(manager).Save(file);
             var fromText = new FiltersManager();
             new SoftwareFiltersSaving(fromText).Load(file);
             var fromXml = new FiltersManager();
-            new SoftwareFiltersXmlSaver(fromXml).ReadXml(document.DocumentElement);
+            new SoftwareFiltersXmlSaver(fromXml).ReadXml(settings);
 
             Assert.Equal(new[] { "123::False", "7FF::False" }, fromText.Filters.Select(x => x.FilterForm + ":" + x.Comment + ":" + x.IsUsed));
             Assert.Equal(new[] { "123:engine:True", "7FF:off:False" }, fromXml.Filters.Select(x => x.FilterForm + ":" + x.Comment + ":" + x.IsUsed));
