@@ -142,17 +142,20 @@ namespace Calmelia.CanSnifferModel.Tests
         }
 
         [Fact]
-        public void ReceiveWithoutMatchingFrameStopsTheScript()
+        public void ReceiveNeedsHeaderAndDataOfAnIncomingFrameAndStopsTheScriptWithoutOne()
         {
             using (var bench = new Bench("COM54"))
             {
-                bench.Start("< 300: 456 99\n> 10: 124");
-                bench.Sniffer.Write(Incoming(new byte[] { 0x56, 0x04 }, 98));
-                bench.Sniffer.Write(new FrameCanData(new byte[] { 99 }, new byte[] { 0x56, 0x04 }).DataToBeSent);
+                bench.Start("< 3000: 456 99\n> 10: 124\n< 300: 456 99\n> 10: 125");
+                bench.Sniffer.Write(Incoming(new byte[] { 0x56, 0x04 }, 0x98));
+                bench.Sniffer.Write(new FrameCanData(new byte[] { 0x99 }, new byte[] { 0x56, 0x04 }).DataToBeSent);
+                Thread.Sleep(100);
+                Assert.Empty(bench.Sniffer.Received);
+                bench.Sniffer.Write(Incoming(new byte[] { 0x56, 0x04 }, 0x99));
 
                 Assert.True(Wait.Until(() => bench.Runner.State == CommandStates.None));
                 Thread.Sleep(50);
-                Assert.Empty(bench.Sniffer.Received);
+                Assert.Equal(new byte[] { 0x24 }, bench.Headers);
             }
         }
 
