@@ -1,7 +1,7 @@
 /*
  * Adds to SendRunner what time-driven senders share: the sender that frames go through, a
  * configurable interval, and a Stopwatch. It also keeps fields for accumulated time, offset and
- * difference, which subclasses use when deciding whether a send is due. It implements no Run
+ * difference, from which IsTimeToSend tells subclasses whether a send is due. It implements no Run
  * itself.
  */
 using System.Diagnostics;
