@@ -95,7 +95,7 @@ namespace Calmelia.CanSnifferModel.Tests
         }
 
         [Fact]
-        public void SettingsAreGroupedWithTheirResponseAndSilenceEndsTheDownload()
+        public async Task SettingsAreGroupedWithTheirResponseAndSilenceEndsTheDownload()
         {
             using (var link = new Link("COM62", SnifferDeviceTypes.None))
             {
@@ -108,7 +108,7 @@ namespace Calmelia.CanSnifferModel.Tests
                 System.Threading.Thread.Sleep(50);
                 link.Sniffer.Write(WithCheckSum(0x63, 0x02, 0x23, 0x01, 0x55, 0x44));
 
-                Assert.False(download.Result);
+                Assert.False(await download);
                 Assert.False(link.Configuration.Success);
                 var group = Assert.Single(link.Configuration.FrameList);
                 Assert.Equal(1000u, Assert.IsType<FrameIntervalScriptConfiguration>(group[0]).Interval);
