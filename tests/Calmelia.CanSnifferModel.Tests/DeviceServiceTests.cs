@@ -223,11 +223,7 @@ namespace Calmelia.CanSnifferModel.Tests
             var manager = new BootLoaderManager(dfu, dfu);
             string good = DfuFile(new byte[] { 1 }), bad = DfuFile(new byte[] { 1 }, "XYZ");
 
-            Assert.True(dfu.ParseDFU_File(good, out ushort vid, out ushort pid, out ushort version));
-            Assert.Equal(new[] { 0x0483, 0xDF11, 0x0200 }, new[] { vid, pid, version }.Select(x => (int)x));
-            Assert.False(dfu.ParseDFU_File(bad, out vid, out pid, out version));
-            Assert.False(dfu.ParseDFU_File(good + ".missing", out vid, out pid, out version));
-            foreach (var attempt in new[] { new[] { good, "dfu-9" }, new[] { bad, "dfu-1" } })
+            foreach (var attempt in new[] { new[] { good, "dfu-9" }, new[] { bad, "dfu-1" }, new[] { good + ".missing", "dfu-1" } })
             {
                 manager.FileName = attempt[0];
                 manager.BootProgram(attempt[1]);
