@@ -15,19 +15,11 @@ namespace Calmelia.CanSnifferModel.Tests
 {
     public class DeviceServiceTests
     {
-        private class Link : IDisposable
+        private class ScriptLink : Link
         {
-            public SnifferStandIn Sniffer;
-            public CommonSerialPortCommunication Communication = new CommonSerialPortCommunication(8000);
-            public FrameParser<FrameLLC> Parser = new FrameParser<FrameLLC>(new CanFrameFactory());
-            public FrameLLCSender Sender;
-
-            public Link(string port, SnifferDeviceTypes type)
+            public ScriptLink(string port, SnifferDeviceTypes type)
+                : base(port, type, new byte[] { 1 })
             {
-                Sniffer = new SnifferStandIn(port, type, new byte[] { 1 }, CANSpeed.KBPS500);
-                Assert.True(Communication.EstablishCommunication(port, 1000000));
-                Communication.BytesReceivedDeliverer.BytesTransfered += Parser.GetBytes;
-                Sender = new FrameLLCSender(Communication);
             }
 
             public ConfigurationReceivedEventArgs Configuration;
@@ -41,17 +33,6 @@ namespace Calmelia.CanSnifferModel.Tests
                 Parser.FramesReceived += requester.GetFrames;
                 requester.ConfigurationReceived += (sender, e) => Configuration = e;
                 return requester;
-            }
-
-            public List<byte[]> Received
-            {
-                get { return Sniffer.Received.Select(x => x.Bytes).ToList(); }
-            }
-
-            public void Dispose()
-            {
-                Communication.Dispose();
-                Sniffer.Dispose();
             }
         }
 
@@ -71,15 +52,10 @@ namespace Calmelia.CanSnifferModel.Tests
             public bool Validate(IEnumerable<FrameLLC> frames) { Validated++; return Valid; }
         }
 
-        private static byte[] WithCheckSum(params byte[] bytes)
-        {
-            return bytes.Concat(new[] { FrameLLC.CountCheckSum(bytes, 0, bytes.Length - 1) }).ToArray();
-        }
-
         [Fact]
         public void DevicesScriptsAreReadBackAndReset()
         {
-            using (var link = new Link("COM61", SnifferDeviceTypes.SOLROVEL965))
+            using (var link = new ScriptLink("COM61", SnifferDeviceTypes.SOLROVEL965))
             {
                 var requester = link.Requester(2000);
 
@@ -97,16 +73,16 @@ namespace Calmelia.CanSnifferModel.Tests
         [Fact]
         public async Task SettingsAreGroupedWithTheirResponseAndSilenceEndsTheDownload()
         {
-            using (var link = new Link("COM62", SnifferDeviceTypes.None))
+            using (var link = new ScriptLink("COM62", SnifferDeviceTypes.None))
             {
                 var requester = link.Requester(300);
 
                 var download = Task.Run(() => requester.Send());
                 Assert.True(Wait.Until(() => link.Received.Count == 1));
-                link.Sniffer.Write(WithCheckSum(0x63, 0x02, 0x10, 0x01, 0x77, 0x66));
-                link.Sniffer.Write(WithCheckSum(0x63, 0x44, 0x01, 0x03, 0xE8, 0x03, 0x00, 0x00));
+                link.Sniffer.Write(Bytes.WithCheckSum(0x63, 0x02, 0x10, 0x01, 0x77, 0x66));
+                link.Sniffer.Write(Bytes.WithCheckSum(0x63, 0x44, 0x01, 0x03, 0xE8, 0x03, 0x00, 0x00));
                 System.Threading.Thread.Sleep(50);
-                link.Sniffer.Write(WithCheckSum(0x63, 0x02, 0x23, 0x01, 0x55, 0x44));
+                link.Sniffer.Write(Bytes.WithCheckSum(0x63, 0x02, 0x23, 0x01, 0x55, 0x44));
 
                 Assert.False(await download);
                 Assert.False(link.Configuration.Success);
@@ -121,7 +97,7 @@ namespace Calmelia.CanSnifferModel.Tests
         [Fact]
         public void ValidatorReconcilesTheDevicesScriptsWithTheCallers()
         {
-            using (var link = new Link("COM63", SnifferDeviceTypes.None))
+            using (var link = new ScriptLink("COM63", SnifferDeviceTypes.None))
             {
                 var reported = new List<List<FrameLLC>> {
                     new List<FrameLLC> { new FrameIntervalScriptConfiguration(0, true, true, 100) },
@@ -144,13 +120,13 @@ namespace Calmelia.CanSnifferModel.Tests
         [Fact]
         public void MultiFrameMessageIsAnswered()
         {
-            using (var link = new Link("COM64", SnifferDeviceTypes.None))
+            using (var link = new ScriptLink("COM64", SnifferDeviceTypes.None))
             {
                 var manager = new MultiFrameManager(link.Sender);
                 manager.MultiFrameSettings.IsEnabled = true;
                 link.Parser.FramesReceived += manager.GetFrames;
 
-                link.Sniffer.Write(WithCheckSum(0x43, 0x88, 0xF1, 0x30, 0xDA, 0x98, 0x10, 0x14, 0, 0, 0, 0, 0, 0));
+                link.Sniffer.Write(Bytes.WithCheckSum(0x43, 0x88, 0xF1, 0x30, 0xDA, 0x98, 0x10, 0x14, 0, 0, 0, 0, 0, 0));
 
                 Assert.True(Wait.Until(() => link.Received.Count == 1));
                 Assert.Equal(new FrameCanData(new byte[] { 0x30, 0, 0 }, new byte[] { 0xF1, 0x30, 0xDA, 0x18 }).DataToBeSent, link.Received[0]);
@@ -160,7 +136,7 @@ namespace Calmelia.CanSnifferModel.Tests
         [Fact]
         public void MultiFrameAnswerRules()
         {
-            using (var link = new Link("COM65", SnifferDeviceTypes.None))
+            using (var link = new ScriptLink("COM65", SnifferDeviceTypes.None))
             {
                 var settings = new MultiFrameSettings { IsEnabled = true, MultiFrameMode = MultiFrameModes.SwitchBytes, Data = "30 08 0a" };
                 var manager = new MultiFrameManager(link.Sender, settings);

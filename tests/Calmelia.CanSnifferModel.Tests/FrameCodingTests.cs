@@ -18,11 +18,6 @@ namespace Calmelia.CanSnifferModel.Tests
             return frames;
         }
 
-        private static byte[] WithCheckSum(params byte[] bytes)
-        {
-            return bytes.Concat(new[] { FrameLLC.CountCheckSum(bytes, 0, bytes.Length - 1) }).ToArray();
-        }
-
         [Fact]
         public void StreamOfTheLibrarysOwnFramesDecodesBackIntoThem()
         {
@@ -83,8 +78,8 @@ namespace Calmelia.CanSnifferModel.Tests
         {
             // Flag: long header, time stamp, two data bytes; stamp 0x1234; the top bit of the last
             // header byte marks an incoming frame, and a 0x63 lead a configuration response.
-            var frames = Parse(WithCheckSum(0x43, 0xA2, 0x12, 0x34, 0xF1, 0x30, 0xDA, 0x98, 0x11, 0x22),
-                WithCheckSum(0x63, 0x01, 0x23, 0x81, 0x55));
+            var frames = Parse(Bytes.WithCheckSum(0x43, 0xA2, 0x12, 0x34, 0xF1, 0x30, 0xDA, 0x98, 0x11, 0x22),
+                Bytes.WithCheckSum(0x63, 0x01, 0x23, 0x81, 0x55));
 
             var stamped = Assert.IsType<FrameCanData>(frames[0]);
             Assert.True(stamped.TimeValid);
@@ -103,8 +98,8 @@ namespace Calmelia.CanSnifferModel.Tests
         public void AcknowledgesOfEachDeviceTypeAreRead()
         {
             var frames = Parse(new FrameCanAcknowledge(CANSpeed.KBPS1000, new byte[] { (byte)'a', (byte)'b', (byte)'c' }, SnifferDeviceTypes.SOLROVEL960).DataToBeSent,
-                WithCheckSum(0x63, 0x45, 0x08, 0x00, (byte)CANSpeed.KBPS125, 0x05, 3, 1, 7),
-                WithCheckSum(0x63, 0x44, 0x18, 0x00, 0x01, 0xAB, 0x00, 0xFF));
+                Bytes.WithCheckSum(0x63, 0x45, 0x08, 0x00, (byte)CANSpeed.KBPS125, 0x05, 3, 1, 7),
+                Bytes.WithCheckSum(0x63, 0x44, 0x18, 0x00, 0x01, 0xAB, 0x00, 0xFF));
 
             var solrovel960 = Assert.IsType<FrameCanAcknowledge>(frames[0]);
             Assert.Equal(SnifferDeviceTypes.SOLROVEL960, solrovel960.DeviceType);
@@ -123,9 +118,9 @@ namespace Calmelia.CanSnifferModel.Tests
         [Fact]
         public void ScriptConfigurationsAreRead()
         {
-            var frames = Parse(WithCheckSum(0x63, 0x44, 0x39, 0x03, 0xE8, 0x03, 0x00, 0x00),
-                WithCheckSum(0x63, 0x40, 0x29, 0x02),
-                WithCheckSum(0x63, 0x40, 0x1A, 0x61));
+            var frames = Parse(Bytes.WithCheckSum(0x63, 0x44, 0x39, 0x03, 0xE8, 0x03, 0x00, 0x00),
+                Bytes.WithCheckSum(0x63, 0x40, 0x29, 0x02),
+                Bytes.WithCheckSum(0x63, 0x40, 0x1A, 0x61));
 
             var interval = Assert.IsType<FrameIntervalScriptConfiguration>(frames[0]);
             Assert.Equal(3, interval.ScriptNumber);
@@ -147,13 +142,13 @@ namespace Calmelia.CanSnifferModel.Tests
         {
             Assert.Equal(new byte[] { 0x43, 0x40, 0x08, 0x00, 0x8B }, new FrameConfiguration().DataToBeSent);
             Assert.Equal(new byte[] { 0x43, 0x40, 0x18, 0x00, 0x9B }, new FrameConfiguration(true).DataToBeSent);
-            Assert.Equal(WithCheckSum(0x43, 0x42, 0x00, 0x01, 0x05, 0x06), new FrameConfiguration(CANSpeed.KBPS500, false, true, true, true).DataToBeSent);
+            Assert.Equal(Bytes.WithCheckSum(0x43, 0x42, 0x00, 0x01, 0x05, 0x06), new FrameConfiguration(CANSpeed.KBPS500, false, true, true, true).DataToBeSent);
             Assert.Equal(new byte[] { 0x43, 0x40, 0xFF, 0x00, 0x82 }, new FrameBootloader().DataToBeSent);
-            Assert.Equal(WithCheckSum(0x43, 0x40, 0x59, 0x00), new FrameScriptConfiguration(CommandTypes.IntervalSending, 5).DataToBeSent);
-            Assert.Equal(WithCheckSum(0x43, 0x40, 0x21, 0x00), new FrameScriptConfiguration(new byte[0], CommandTypes.IntervalSending, 2, false, false).DataToBeSent);
-            Assert.Equal(WithCheckSum(0x43, 0x44, 0x31, 0x03, 0xE8, 0x03, 0x00, 0x00), new FrameIntervalScriptConfiguration(3, true, true, 1000).DataToBeSent);
-            Assert.Equal(WithCheckSum(0x43, 0x40, 0x12, 0xB1), new FrameResponseScriptConfiguration(1, true, false, false, true, true, true).DataToBeSent);
-            Assert.Equal(WithCheckSum(0x43, 0x10, 0x23, 0x01), new FrameCanData(new byte[] { 9 }, new byte[] { 0x23, 0x01 }, true).DataToBeSent);
+            Assert.Equal(Bytes.WithCheckSum(0x43, 0x40, 0x59, 0x00), new FrameScriptConfiguration(CommandTypes.IntervalSending, 5).DataToBeSent);
+            Assert.Equal(Bytes.WithCheckSum(0x43, 0x40, 0x21, 0x00), new FrameScriptConfiguration(new byte[0], CommandTypes.IntervalSending, 2, false, false).DataToBeSent);
+            Assert.Equal(Bytes.WithCheckSum(0x43, 0x44, 0x31, 0x03, 0xE8, 0x03, 0x00, 0x00), new FrameIntervalScriptConfiguration(3, true, true, 1000).DataToBeSent);
+            Assert.Equal(Bytes.WithCheckSum(0x43, 0x40, 0x12, 0xB1), new FrameResponseScriptConfiguration(1, true, false, false, true, true, true).DataToBeSent);
+            Assert.Equal(Bytes.WithCheckSum(0x43, 0x10, 0x23, 0x01), new FrameCanData(new byte[] { 9 }, new byte[] { 0x23, 0x01 }, true).DataToBeSent);
             Assert.Equal(new byte[] { 0x63, 0x45, 0x6F, 0x6B, 1, 2, 3, 4 }, new FrameCanAcknowledge(CANSpeed.KBPS500, new byte[] { 1, 2, 3, 4, 5 }, SnifferDeviceTypes.PCICAN).DataToBeSent);
         }
     }

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using Calmelia.CanSnifferModel;
 using MPProject.CommunicationClassLibrary;
-using StandIns;
 using Xunit;
 
 namespace Calmelia.CanSnifferModel.Tests
@@ -16,26 +15,16 @@ namespace Calmelia.CanSnifferModel.Tests
         /// <summary>
         /// A script bench joined as a caller joins it, over the sniffer stand-in.
         /// </summary>
-        private class Bench : IDisposable
+        private class Bench : Link
         {
-            public SnifferStandIn Sniffer;
-            public CommonSerialPortCommunication Communication = new CommonSerialPortCommunication(8000);
-            public FrameLLCSender Sender;
-            public FrameParser<FrameLLC> Parser = new FrameParser<FrameLLC>(new CanFrameFactory());
             public MMTimerManager Cyclic = new MMTimerManager();
             public StandardScriptRunner Runner = new StandardScriptRunner();
             public ITimeManagerForCommand TimeManager;
             public StandardScriptCommandFactory Factory;
 
             public Bench(string port, string timeManager = "thread")
+                : base(port, SnifferDeviceTypes.SOLROVEL965, new byte[] { 1 })
             {
-                if (port != null)
-                {
-                    Sniffer = new SnifferStandIn(port, SnifferDeviceTypes.SOLROVEL965, new byte[] { 1 }, CANSpeed.KBPS500);
-                    Assert.True(Communication.EstablishCommunication(port, 1000000));
-                    Communication.BytesReceivedDeliverer.BytesTransfered += Parser.GetBytes;
-                }
-                Sender = new FrameLLCSender(Communication);
                 TimeManager = timeManager == "mm" ? new ScriptTimeManagerWithMMTimer()
                     : timeManager == "micro" ? new ScriptTimeManagerWithMicroTimer()
                     : (ITimeManagerForCommand)new RunningThreadTimeManager();
@@ -57,14 +46,13 @@ namespace Calmelia.CanSnifferModel.Tests
                 get { return Sniffer.Received.Select(x => x.Bytes[2]).ToList(); }
             }
 
-            public void Dispose()
+            public override void Dispose()
             {
                 Runner.Stop();
                 Cyclic.Dispose();
                 Factory.Dispose();
                 (TimeManager as IDisposable)?.Dispose();
-                Communication.Dispose();
-                Sniffer?.Dispose();
+                base.Dispose();
             }
         }
 
@@ -79,7 +67,7 @@ namespace Calmelia.CanSnifferModel.Tests
         [Fact]
         public void ScriptTextTurnsIntoCommands()
         {
-            using (var bench = new Bench(null))
+            using (var bench = new Bench("COM58"))
             {
                 var commands = bench.Factory.CreateCommands(
                     "> 100: 123 01 02      ; send after 100 ms\n" +

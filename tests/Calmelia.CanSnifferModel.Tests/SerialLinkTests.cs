@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Calmelia.CanSnifferModel;
 using MPProject.CommunicationClassLibrary;
-using StandIns;
 using Xunit;
 
 namespace Calmelia.CanSnifferModel.Tests
@@ -12,34 +11,24 @@ namespace Calmelia.CanSnifferModel.Tests
     {
         private static readonly byte[] Version = { 1, 2, 0x01, 0x2C };
 
-        private class Link : System.IDisposable
+        /// <summary>
+        /// A link to a PCICAN stand-in, with the frames the parser finds collected in Answers.
+        /// </summary>
+        private class AnsweredLink : Link
         {
-            public SnifferStandIn Sniffer;
-            public CommonSerialPortCommunication Communication = new CommonSerialPortCommunication(8000);
-            public FrameLLCSender Sender;
             public BlockingCollection<FrameLLC> Answers = new BlockingCollection<FrameLLC>();
 
-            public Link(string port, SnifferDeviceTypes type = SnifferDeviceTypes.PCICAN)
+            public AnsweredLink(string port)
+                : base(port, SnifferDeviceTypes.PCICAN, Version, CANSpeed.KBPS250)
             {
-                Sniffer = new SnifferStandIn(port, type, Version, CANSpeed.KBPS250);
-                Assert.True(Communication.EstablishCommunication(port, 1500000));
-                var parser = new FrameParser<FrameLLC>(new CanFrameFactory());
-                Communication.BytesReceivedDeliverer.BytesTransfered += parser.GetBytes;
-                parser.FramesReceived += (sender, e) => { foreach (var frame in e.Frames) Answers.Add(frame); };
-                Sender = new FrameLLCSender(Communication);
-            }
-
-            public void Dispose()
-            {
-                Communication.Dispose();
-                Sniffer.Dispose();
+                Parser.FramesReceived += (sender, e) => { foreach (var frame in e.Frames) Answers.Add(frame); };
             }
         }
 
         [Fact]
         public void FramesReachTheSnifferAndItsAcknowledgeComesBack()
         {
-            using (var link = new Link("COM31"))
+            using (var link = new AnsweredLink("COM31"))
             {
                 var previewed = new List<FrameLLC>();
                 var sent = new List<FrameLLC>();
@@ -68,7 +57,7 @@ namespace Calmelia.CanSnifferModel.Tests
         [Fact]
         public void BusTrafficFromTheSnifferArrivesAsCanFrames()
         {
-            using (var link = new Link("COM32"))
+            using (var link = new AnsweredLink("COM32"))
             {
                 byte[] incoming = { 0x43, 0xA1, 0x01, 0x02, 0xF1, 0x30, 0xDA, 0x98, 0x55, 0 };
                 incoming[incoming.Length - 1] = FrameLLC.CountCheckSum(incoming, 0, incoming.Length - 2);
@@ -89,7 +78,7 @@ namespace Calmelia.CanSnifferModel.Tests
         [Fact]
         public void NothingIsSentWhenSilentOrDisconnected()
         {
-            using (var link = new Link("COM33"))
+            using (var link = new AnsweredLink("COM33"))
             {
                 var changes = new List<string>();
                 link.Sender.PropertyChanged += (sender, e) => changes.Add(e.PropertyName);
