@@ -155,6 +155,10 @@ namespace Calmelia.CanSnifferModel
                     if (scriptCommands.Any(x => !(x is EmptyCommand)))
                         if (commandNumber < scriptCommands.Count)
                         {
+                            // A paused command is stopped first, so it no longer waits on the
+                            // time manager that the commands share.
+                            if (State == CommandStates.Pausing)
+                                currentCommand.Stop();
                             commandNumber = 0;
                             // Skips leading EmptyCommand entries, and the Any check above makes
                             // sure it stops inside the list. Example: with [Empty, Empty, A],
@@ -195,8 +199,24 @@ namespace Calmelia.CanSnifferModel
             NotifyPropertyChange("CommandNumber");
         }
 
+        /// <summary>
+        /// Pauses the current command while the script is executing; otherwise it does nothing.
+        /// </summary>
         public void Pause()
         {
+            var paused = false;
+            lock (synchObject)
+            {
+                if (commandState == CommandStates.Executing)
+                {
+                    currentCommand.Pause();
+                    commandState = CommandStates.Pausing;
+                    paused = true;
+                }
+            }
+
+            if (paused)
+                NotifyPropertyChange("State");
         }
 
         /// <summary>

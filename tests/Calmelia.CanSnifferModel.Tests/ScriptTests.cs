@@ -129,6 +129,38 @@ namespace Calmelia.CanSnifferModel.Tests
             }
         }
 
+        [Theory]
+        [InlineData("COM71", "thread")]
+        [InlineData("COM72", "mm")]
+        [InlineData("COM73", "micro")]
+        public void PauseHoldsTheScriptAndStartRunsItAgainFromTheFirstCommand(string port, string timeManager)
+        {
+            using (var bench = new Bench(port, timeManager))
+            {
+                var stateChanges = 0;
+                bench.Runner.PropertyChanged += (sender, e) => stateChanges += e.PropertyName == "State" ? 1 : 0;
+                bench.Start("> 20: 123\n> 150: 124\n> 20: 125");
+                Assert.True(Wait.Until(() => bench.Headers.Count == 1));
+
+                bench.Runner.Pause();
+                Assert.Equal(new object[] { CommandStates.Pausing, 2 }, new object[] { bench.Runner.State, stateChanges });
+                Thread.Sleep(300);
+                Assert.Equal(new byte[] { 0x23 }, bench.Headers);
+                Assert.True(bench.Runner.Start());
+                Assert.True(Wait.Until(() => bench.Runner.State == CommandStates.None));
+                Thread.Sleep(50);
+                Assert.Equal(new byte[] { 0x23, 0x23, 0x24, 0x25 }, bench.Headers);
+
+                bench.Runner.Pause();
+                Assert.Equal(CommandStates.None, bench.Runner.State);
+                Assert.True(bench.Runner.Start());
+                Assert.True(Wait.Until(() => bench.Headers.Count == 5));
+                bench.Runner.Pause();
+                bench.Runner.Stop();
+                Assert.Equal(CommandStates.None, bench.Runner.State);
+            }
+        }
+
         [Fact]
         public void ReceiveNeedsHeaderAndDataOfAnIncomingFrameAndStopsTheScriptWithoutOne()
         {
