@@ -157,7 +157,7 @@ namespace Calmelia.CanSnifferModel
         /// Holds the last configuration frame seen until its answer completes. It is kept in a
         /// field so that a configuration and its answer can arrive in different batches.
         /// </summary>
-        FrameIntervalScriptConfiguration frameIntervalScriptConfiguration = null;
+        FrameScriptConfiguration frameIntervalScriptConfiguration = null;
 
         #endregion private variables
 
@@ -183,7 +183,7 @@ namespace Calmelia.CanSnifferModel
                 {
                     var received = frame as FrameCanData;
 
-                    var x = frame as FrameIntervalScriptConfiguration;
+                    var x = frame as FrameScriptConfiguration;
                     if (x != null)
                         frameIntervalScriptConfiguration = x;
 

@@ -3,9 +3,13 @@
  * pair through libc and links the slave under the port name the caller gives (COM7, say) in the
  * current folder, so that the library's CommonSerialPortCommunication opens it as it opens any
  * port. It answers as the device type it is set up with: a configuration frame with an acknowledge
- * carrying its speed and version, a serial-number request (as SOLROVEL965) with its serial number,
- * and a script configuration request with that script's configuration carrying no settings. It
- * keeps the frames it receives, and writes bytes of its own to the port (traffic from the bus).
+ * carrying its speed and version, a serial-number request (as SOLROVEL965) with its serial number.
+ * A script configuration with bit 3 of its type byte set is a request; any other sets its script
+ * and gets no answer: the stand-in keeps, per script number, the last one with settings and the
+ * CAN frame that follows it, while one without settings clears the script. A request is answered
+ * with what is kept, each frame led by 0x63 as a configuration response, or, when nothing is kept,
+ * with the request's type byte and no settings. It keeps the frames it receives, and writes bytes
+ * of its own to the port (traffic from the bus).
  */
 using System;
 using System.Collections.Generic;
@@ -62,6 +66,11 @@ namespace StandIns
         private readonly object synchObject = new object();
         private readonly List<byte> buffer = new List<byte>();
         private readonly List<ReceivedFrame> received = new List<ReceivedFrame>();
+        private readonly Dictionary<int, List<byte[]>> scripts = new Dictionary<int, List<byte[]>>();
+        /// <summary>
+        /// The script number that waits for its CAN frame, or -1.
+        /// </summary>
+        private int scriptAwaitingFrame = -1;
         private volatile bool disposed;
 
         public SnifferDeviceTypes DeviceType { get; private set; }
@@ -175,29 +184,62 @@ namespace StandIns
                 lock (synchObject)
                     received.Add(new ReceivedFrame { Bytes = frame, Time = clock.Elapsed.TotalMilliseconds });
                 if ((flag & 0x40) != 0)
-                    answers.AddRange(Answer(frame[2]));
+                    answers.AddRange(Answer(frame));
+                else if (scriptAwaitingFrame >= 0)
+                {
+                    scripts[scriptAwaitingFrame].Add(frame);
+                    scriptAwaitingFrame = -1;
+                }
             }
             if (answers.Count > 0)
                 Write(answers.ToArray());
         }
 
         /// <summary>
-        /// The answer to a configuration frame of the given type byte; none as device type None.
+        /// The answer to a configuration frame; none as device type None.
         /// </summary>
-        private byte[] Answer(byte type)
+        private byte[] Answer(byte[] frame)
         {
+            byte type = frame[2];
             if (DeviceType == SnifferDeviceTypes.None)
                 return new byte[0];
             if ((type & 0x07) != 0)
-            {
-                // A script configuration request: the same type byte, and no settings.
-                return Amended(type, new byte[0]);
-            }
+                return Script(frame);
             if (type == 0x18)
                 return DeviceType == SnifferDeviceTypes.SOLROVEL965 ? Amended(0x18, SerialNumber) : new byte[0];
             if (DeviceType == SnifferDeviceTypes.SOLROVEL965)
                 return Amended(0x08, new[] { (byte)CanSpeed, (byte)0 }.Concat(Version).ToArray());
             return new FrameCanAcknowledge(CanSpeed, Version, DeviceType).DataToBeSent;
+        }
+
+        /// <summary>
+        /// Answers a script configuration request, or sets the script and answers nothing.
+        /// </summary>
+        private byte[] Script(byte[] frame)
+        {
+            int number = frame[2] >> 4;
+            List<byte[]> kept;
+            if ((frame[2] & 0x08) != 0)
+                return scripts.TryGetValue(number, out kept) ? kept.SelectMany(AsResponse).ToArray() : Amended(frame[2], new byte[0]);
+            scripts.Remove(number);
+            scriptAwaitingFrame = -1;
+            if ((frame[3] & 0x01) != 0)
+            {
+                scripts[number] = new List<byte[]> { frame };
+                scriptAwaitingFrame = number;
+            }
+            return new byte[0];
+        }
+
+        /// <summary>
+        /// A received frame led by 0x63 instead of 0x43, with its checksum counted again.
+        /// </summary>
+        private static byte[] AsResponse(byte[] frame)
+        {
+            byte[] bytes = frame.ToArray();
+            bytes[0] = FrameLLC.SynchForInterfaceResponse;
+            bytes[bytes.Length - 1] = FrameLLC.CountCheckSum(bytes, 0, bytes.Length - 2);
+            return bytes;
         }
 
         /// <summary>

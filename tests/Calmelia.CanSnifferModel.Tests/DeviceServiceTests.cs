@@ -37,36 +37,66 @@ namespace Calmelia.CanSnifferModel.Tests
         }
 
         /// <summary>
-        /// The caller's script module.
+        /// The caller's script module: it sends its frames and finds them valid when the device
+        /// reports the same frames, or always when Valid is set.
         /// </summary>
         private class Scriptable : ISnifferSciptableWithValidation
         {
             public bool Valid;
             public int Sent;
             public int Validated;
+            public IFrameLLCSender Sender;
+            public FrameLLC[] Frames = new FrameLLC[0];
             public bool Script { get; set; }
             public byte ScriptNumber { get; set; }
             public bool IsEnabled { get; set; }
             public byte MaxScriptNumber { set { } }
-            public void SendConfigurationFrame() { Sent++; }
-            public bool Validate(IEnumerable<FrameLLC> frames) { Validated++; return Valid; }
+            public void SendConfigurationFrame() { Sent++; Sender?.Send(Frames); }
+            public bool Validate(IEnumerable<FrameLLC> frames)
+            {
+                Validated++;
+                return Valid || frames.SelectMany(x => x.DataToBeSent).SequenceEqual(Frames.SelectMany(x => x.DataToBeSent));
+            }
         }
 
         [Fact]
-        public void DevicesScriptsAreReadBackAndReset()
+        public void DevicesScriptsAreReadBackReconciledAndReset()
         {
             using (var link = new ScriptLink("COM61", SnifferDeviceTypes.SOLROVEL965))
             {
                 var requester = link.Requester(2000);
+                var header = new byte[] { 0x23, 0x01 };
+                var scriptables = new[] {
+                    new FrameLLC[] { new FrameIntervalScriptConfiguration(0, true, true, 250), new FrameCanData(new byte[] { 0x11 }, header) },
+                    new FrameLLC[] { new FrameIntervalScriptConfiguration(1, true, false, 100), new FrameCanData(new byte[] { 0x22 }, header) },
+                    new FrameLLC[] { new FrameResponseScriptConfiguration(2, true, true, true, false, false, true), new FrameCanData(new byte[] { 0x33 }, header) } }
+                    .Select((frames, n) => new Scriptable { ScriptNumber = (byte)n, Sender = link.Sender, Frames = frames }).ToArray();
+                link.Sender.Send(scriptables[0].Frames);
+                link.Sender.Send(new[] { scriptables[2].Frames[0], new FrameCanData(new byte[] { 0x44 }, header) });
 
                 Assert.True(requester.Send());
-                requester.Reset();
+                var lists = link.Configuration.FrameList;
+                Assert.Equal(new[] { 2, 1, 2 }, lists.Select(x => x.Count));
+                Assert.Equal(new byte[] { 0, 1, 2 }, lists.Select(x => ((FrameScriptConfiguration)x[0]).ScriptNumber));
+                Assert.Equal(250u, Assert.IsType<FrameIntervalScriptConfiguration>(lists[0][0]).Interval);
+                Assert.False(((FrameScriptConfiguration)lists[1][0]).ScriptSetting);
+                Assert.True(Assert.IsType<FrameResponseScriptConfiguration>(lists[2][0]).DataMask);
+                Assert.Equal(new byte[] { 0x44 }, Assert.IsType<FrameCanData>(lists[2][1]).Data);
+                Assert.True(((FrameCanData)lists[0][1]).ConfigurationResponse);
 
-                Assert.True(link.Configuration.Success);
+                new SnifferScriptConsistencyValidator(link.Sender).Validate(lists, scriptables);
+                Assert.Equal(new[] { 0, 1, 1 }, scriptables.Select(x => x.Sent));
+                Assert.True(requester.Send());
+                new SnifferScriptConsistencyValidator(link.Sender).Validate(link.Configuration.FrameList, scriptables);
+                Assert.Equal(new[] { 0, 1, 1 }, scriptables.Select(x => x.Sent));
+                Assert.Equal(new[] { 2, 2, 2 }, scriptables.Select(x => x.Validated));
+
+                requester.Reset();
+                Assert.True(requester.Send());
                 Assert.Equal(new byte[] { 0, 1, 2 }, link.Configuration.FrameList.Select(x => Assert.IsType<FrameIntervalScriptConfiguration>(Assert.Single(x)).ScriptNumber));
-                Assert.True(Wait.Until(() => link.Received.Count == 6));
-                Assert.Equal(Enumerable.Range(0, 3).Select(n => new FrameScriptConfiguration(CommandTypes.IntervalSending, (byte)n).DataToBeSent)
-                    .Concat(Enumerable.Range(0, 3).Select(n => new FrameScriptConfiguration(new byte[0], CommandTypes.IntervalSending, (byte)n, false, false).DataToBeSent)), link.Received);
+                Assert.All(link.Configuration.FrameList, x => Assert.False(((FrameScriptConfiguration)x[0]).ScriptSetting));
+                Assert.Equal(Enumerable.Range(0, 3).Select(n => new FrameScriptConfiguration(new byte[0], CommandTypes.IntervalSending, (byte)n, false, false).DataToBeSent)
+                    .Concat(Enumerable.Range(0, 3).Select(n => new FrameScriptConfiguration(CommandTypes.IntervalSending, (byte)n).DataToBeSent)), link.Received.Skip(link.Received.Count - 6));
             }
         }
 
