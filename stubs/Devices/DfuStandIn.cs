@@ -1,12 +1,13 @@
 /*
  * Stand-in for the DFU firmware-update driver and device (the DFU_Example interfaces), which are
  * not here. It presents the DFU devices it is set up with, reads the DfuSe suffix of a firmware
- * file, and takes a file's image into a device in steps on a thread of its own, raising progress
+ * file and checks its CRC, and takes a file's image into a device in steps on a thread of its own, raising progress
  * events up to 100 percent, or one failed event for an unknown device or a file it can't read.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Hashing;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -62,7 +63,8 @@ namespace StandIns
 
         /// <summary>
         /// The suffix is the file's last 16 bytes: bcdDevice, idProduct, idVendor and bcdDFU (each
-        /// two bytes, least significant first), the signature "UFD", its length 16 and the CRC.
+        /// two bytes, least significant first), the signature "UFD", its length 16 and the CRC: the
+        /// CRC-32 of all the file's bytes but the last four, left uncomplemented as DFU keeps it.
         /// </summary>
         public bool ParseDFU_File(string Filepath, out ushort VID, out ushort PID, out ushort Version)
         {
@@ -80,6 +82,8 @@ namespace StandIns
                 return false;
             int suffix = file.Length - SuffixLength;
             if (Encoding.ASCII.GetString(file, suffix + 8, 3) != "UFD" || file[suffix + 11] != SuffixLength)
+                return false;
+            if (BitConverter.ToUInt32(file, file.Length - 4) != ~Crc32.HashToUInt32(file.AsSpan(0, file.Length - 4)))
                 return false;
             Version = BitConverter.ToUInt16(file, suffix);
             PID = BitConverter.ToUInt16(file, suffix + 2);

@@ -186,13 +186,17 @@ namespace Calmelia.CanSnifferModel.Tests
             }
         }
 
-        private static string DfuFile(byte[] image, string signature = "UFD")
+        private static string DfuFile(byte[] image, string signature = "UFD", bool crcMatches = true)
         {
             string file = Path.GetTempFileName();
-            var suffix = new List<byte> { 0x00, 0x02, 0x11, 0xDF, 0x83, 0x04, 0x1A, 0x01 };
-            suffix.AddRange(Encoding.ASCII.GetBytes(signature));
-            suffix.AddRange(new byte[] { 16, 0, 0, 0, 0 });
-            File.WriteAllBytes(file, image.Concat(suffix).ToArray());
+            var bytes = image.ToList();
+            bytes.AddRange(new byte[] { 0x00, 0x02, 0x11, 0xDF, 0x83, 0x04, 0x1A, 0x01 });
+            bytes.AddRange(Encoding.ASCII.GetBytes(signature));
+            bytes.Add(16);
+            bytes.AddRange(BitConverter.GetBytes(~System.IO.Hashing.Crc32.HashToUInt32(bytes.ToArray())));
+            if (!crcMatches)
+                bytes[0] ^= 0x01;
+            File.WriteAllBytes(file, bytes.ToArray());
             return file;
         }
 
@@ -227,9 +231,12 @@ namespace Calmelia.CanSnifferModel.Tests
         {
             var dfu = new DfuStandIn(new DfuStandIn.Device { DevicePath = "dfu-1", Vid = 0x0483, Pid = 0xDF11 });
             var manager = new BootLoaderManager(dfu, dfu);
-            string good = DfuFile(new byte[] { 1 }), bad = DfuFile(new byte[] { 1 }, "XYZ");
+            string good = DfuFile(new byte[] { 1 }), bad = DfuFile(new byte[] { 1 }, "XYZ"), broken = DfuFile(new byte[] { 2 }, crcMatches: false);
+            manager.FileName = good;
+            manager.BootProgram("dfu-1");
+            Assert.True(Wait.Until(() => !manager.Loading && manager.Success));
 
-            foreach (var attempt in new[] { new[] { good, "dfu-9" }, new[] { bad, "dfu-1" }, new[] { good + ".missing", "dfu-1" } })
+            foreach (var attempt in new[] { new[] { good, "dfu-9" }, new[] { bad, "dfu-1" }, new[] { good + ".missing", "dfu-1" }, new[] { broken, "dfu-1" } })
             {
                 manager.FileName = attempt[0];
                 manager.BootProgram(attempt[1]);
@@ -237,9 +244,10 @@ namespace Calmelia.CanSnifferModel.Tests
                 Assert.True(manager.LoadError);
                 Assert.False(manager.Success);
             }
-            Assert.Null(dfu.GetImage("dfu-1"));
+            Assert.Equal(new byte[] { 1 }, dfu.GetImage("dfu-1"));
             File.Delete(good);
             File.Delete(bad);
+            File.Delete(broken);
         }
 
 #pragma warning disable CS0612
