@@ -1,8 +1,9 @@
 /*
  * Stand-in for the DFU firmware-update driver and device (the DFU_Example interfaces), which are
  * not here. It presents the DFU devices it is set up with, reads the DfuSe suffix of a firmware
- * file and checks its CRC, and takes a file's image into a device in steps on a thread of its own, raising progress
- * events up to 100 percent, or one failed event for an unknown device or a file it can't read.
+ * file and checks its CRC, and takes a file's image into a device in steps on a thread of its
+ * own, raising progress events up to 100 percent, or one failed event for an unknown device or a
+ * file it can't read.
  */
 using System;
 using System.Collections.Generic;

@@ -8,8 +8,8 @@
  * and gets no answer: the stand-in keeps, per script number, the last one with settings and the
  * CAN frame that follows it, while one without settings clears the script. A request is answered
  * with what is kept, each frame led by 0x63 as a configuration response, or, when nothing is kept,
- * with the request's type byte and no settings. It keeps the frames it receives, and writes bytes
- * of its own to the port (traffic from the bus).
+ * with the request itself led by 0x63, which carries no settings. It keeps the frames it
+ * receives, and writes bytes of its own to the port (traffic from the bus).
  */
 using System;
 using System.Collections.Generic;
@@ -220,7 +220,7 @@ namespace StandIns
             int number = frame[2] >> 4;
             List<byte[]> kept;
             if ((frame[2] & 0x08) != 0)
-                return scripts.TryGetValue(number, out kept) ? kept.SelectMany(AsResponse).ToArray() : Amended(frame[2], new byte[0]);
+                return scripts.TryGetValue(number, out kept) ? kept.SelectMany(AsResponse).ToArray() : AsResponse(frame);
             scripts.Remove(number);
             scriptAwaitingFrame = -1;
             if ((frame[3] & 0x01) != 0)
