@@ -141,7 +141,7 @@ namespace Calmelia.CanSnifferModel
 					// takes 7 bytes.
 					if (dataBytes.Length >= 4 && (scp & 0xF0) == 0x40)
 					{
-						if (dataBytes[2] != 0x6F && dataBytes[3] != 0x6B)
+						if (dataBytes[2] != 0x6F || dataBytes[3] != 0x6B)
 						{
 							int length1 = scp & 0x0F;
 							

@@ -120,7 +120,9 @@ namespace Calmelia.CanSnifferModel.Tests
         {
             var frames = Parse(Bytes.WithCheckSum(0x63, 0x44, 0x39, 0x03, 0xE8, 0x03, 0x00, 0x00),
                 Bytes.WithCheckSum(0x63, 0x40, 0x29, 0x02),
-                Bytes.WithCheckSum(0x63, 0x40, 0x1A, 0x61));
+                Bytes.WithCheckSum(0x63, 0x40, 0x1A, 0x61),
+                Bytes.WithCheckSum(0x63, 0x40, 0x2A, 0x6B),
+                Bytes.WithCheckSum(0x63, 0x40, 0x29, 0x02));
 
             var interval = Assert.IsType<FrameIntervalScriptConfiguration>(frames[0]);
             Assert.Equal(3, interval.ScriptNumber);
@@ -135,6 +137,11 @@ namespace Calmelia.CanSnifferModel.Tests
             Assert.Equal(1, response.ScriptNumber);
             Assert.True(response.ScriptSetting && response.HeaderResponse && response.DataResponse);
             Assert.False(response.ScriptStart || response.RemoteResponse || response.DataMask);
+            // A flags byte equal to the acknowledge's second marker byte still gives a script.
+            var started = Assert.IsType<FrameResponseScriptConfiguration>(frames[3]);
+            Assert.Equal(2, started.ScriptNumber);
+            Assert.True(started.ScriptStart && started.HeaderResponse);
+            Assert.Equal(5, frames.Count);
         }
 
         [Fact]
