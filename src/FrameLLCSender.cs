@@ -47,6 +47,11 @@ namespace Calmelia.CanSnifferModel
 
 		public bool Send(IEnumerable<FrameLLC> frames)
 		{
+			// Like the single frame, a batch is refused without events when disconnected or silent.
+			if (!CanSend)
+			{
+				return false;
+			}
 			FireEvent(PreviewFramesSent, frames);
 			// The DataToBeSent of all frames is joined into one buffer and written with a single
 			// call, so FramesSent reports the whole batch or nothing.

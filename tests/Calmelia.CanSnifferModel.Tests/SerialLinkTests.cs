@@ -84,9 +84,13 @@ namespace Calmelia.CanSnifferModel.Tests
                 link.Sender.PropertyChanged += (sender, e) => changes.Add(e.PropertyName);
                 var frame = new FrameCanData(new byte[] { 1 }, new byte[] { 1, 0 });
 
+                var previewed = new List<FrameLLC>();
+                link.Sender.PreviewFramesSent += (sender, e) => previewed.AddRange(e.Frames);
+
                 link.Sender.Silent = true;
                 Assert.False(link.Sender.CanSend);
                 Assert.False(link.Sender.Send(frame));
+                Assert.False(link.Sender.Send(new FrameLLC[] { frame }));
                 link.Sender.Silent = false;
                 Assert.True(link.Sender.CanSend);
                 link.Communication.Dispose();
@@ -95,6 +99,7 @@ namespace Calmelia.CanSnifferModel.Tests
                 Assert.False(link.Sender.Send(frame));
                 Assert.False(link.Sender.Send(new FrameLLC[] { frame }));
                 Assert.Contains("IsConnected", changes);
+                Assert.Empty(previewed);
                 Assert.Empty(link.Sniffer.Received);
             }
         }
