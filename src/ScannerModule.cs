@@ -114,6 +114,16 @@ namespace Calmelia.CanSnifferModel
             {
                 List<byte> toBeSent = new List<byte>();
                 connectionTimer.Stop();
+                lock (synchObject)
+                {
+                    // The timer ended the probe while the port was still opening: the port that
+                    // opened after all is closed again and nothing is sent.
+                    if (ScanningEnded)
+                    {
+                        commonSerialPortCommunication.Dispose();
+                        return;
+                    }
+                }
                 FrameLLC config;
                 switch (deviceType)
                 {
@@ -193,6 +203,8 @@ namespace Calmelia.CanSnifferModel
                 if (configFrame is FrameCanSerialNumberAcknowledge && Acknowledge && CalmeliaDeviceSpec != null)
                 {
                     CalmeliaDeviceSpec.SerialNumber = (configFrame as FrameCanSerialNumberAcknowledge).SerialNumberText;
+                    commonSerialPortCommunication.Dispose();
+                    frameParser.Dispose();
                     ScanningEnded = true;
                 }
 
@@ -202,10 +214,7 @@ namespace Calmelia.CanSnifferModel
                     {
                         if (!ScanningEnded)
                         {
-                            // The port is closed once an acknowledgement arrives. Frames later in
-                            // the same e.Frames batch are still looped over.
-                            commonSerialPortCommunication.Dispose();
-                            frameParser.Dispose();
+                            // Frames later in the same e.Frames batch are still looped over.
                             FrameCanAcknowledge = configFrame as FrameCanAcknowledge;
                             // Example: constructed with None and the device reports PCICAN, so a
                             // PCICANDeviceSpec is built and the probe ends at once.
@@ -229,6 +238,13 @@ namespace Calmelia.CanSnifferModel
                                     CalmeliaDeviceSpec = new SOLROVEL960DeviceSpec(comName, baudRate, FrameCanAcknowledge.VersionId, string.Empty);
                                     CalmeliaDeviceSpec.DeviceType = deviceType;
                                     break;
+                            }
+                            // The port is closed once the probe ends; while it waits for the serial
+                            // number, the port stays open to receive it.
+                            if (endScanning)
+                            {
+                                commonSerialPortCommunication.Dispose();
+                                frameParser.Dispose();
                             }
                             Acknowledge = true;
                             ScanningEnded = endScanning;

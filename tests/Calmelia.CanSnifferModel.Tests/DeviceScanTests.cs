@@ -32,9 +32,11 @@ namespace Calmelia.CanSnifferModel.Tests
             ManagementTable.Clear();
         }
 
-        private void Sniffer(string port, SnifferDeviceTypes type, byte[] version, byte[] serialNumber = null)
+        private SnifferStandIn Sniffer(string port, SnifferDeviceTypes type, byte[] version, byte[] serialNumber = null)
         {
-            sniffers.Add(new SnifferStandIn(port, type, version, CANSpeed.KBPS500, serialNumber));
+            var sniffer = new SnifferStandIn(port, type, version, CANSpeed.KBPS500, serialNumber);
+            sniffers.Add(sniffer);
+            return sniffer;
         }
 
         private static ManagementObject PlugAndPlay(string deviceId, string port)
@@ -87,6 +89,24 @@ namespace Calmelia.CanSnifferModel.Tests
             var pciCan = Assert.IsType<PCICANDeviceSpec>(devices[1]);
             Assert.Equal(1500000, pciCan.BaudRate);
             Assert.Equal("1.2 / 2014-10-28", pciCan.VersionDescription);
+        }
+
+        [Fact]
+        public void SerialNumberThatFollowsTheAcknowledgeLaterIsRead()
+        {
+            // The stand-in acknowledges as a PCICAN and sends no serial number of its own; the
+            // probe is set to take it for a SOLROVEL965, so it waits for one.
+            var sniffer = Sniffer("COM51", SnifferDeviceTypes.PCICAN, new byte[] { 3, 1 });
+            var probe = new ScannerModule("COM51", 1000000, AnswerTimeout, 3000, SnifferDeviceTypes.SOLROVEL965);
+
+            probe.Start();
+            Assert.True(Wait.Until(() => probe.Acknowledge));
+            Assert.False(probe.ScanningEnded);
+            sniffer.Write(Bytes.WithCheckSum(0x63, 0x43, 0x18, 0x00, 0x12, 0x34, 0xAB));
+
+            Assert.True(Wait.Until(() => probe.ScanningEnded));
+            Assert.Equal("1234AB", probe.CalmeliaDeviceSpec.SerialNumber);
+            Assert.Equal(SnifferDeviceTypes.SOLROVEL965, probe.CalmeliaDeviceSpec.DeviceType);
         }
 
         [Fact]
