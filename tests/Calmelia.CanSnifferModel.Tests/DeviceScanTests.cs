@@ -96,8 +96,8 @@ namespace Calmelia.CanSnifferModel.Tests
         {
             // The stand-in acknowledges as a PCICAN and sends no serial number of its own; the
             // probe is set to take it for a SOLROVEL965, so it waits for one.
-            var sniffer = Sniffer("COM51", SnifferDeviceTypes.PCICAN, new byte[] { 3, 1 });
-            var probe = new ScannerModule("COM51", 1000000, AnswerTimeout, 3000, SnifferDeviceTypes.SOLROVEL965);
+            var sniffer = Sniffer("COM40", SnifferDeviceTypes.PCICAN, new byte[] { 3, 1 });
+            var probe = new ScannerModule("COM40", 1000000, AnswerTimeout, 3000, SnifferDeviceTypes.SOLROVEL965);
 
             probe.Start();
             Assert.True(Wait.Until(() => probe.Acknowledge));
