@@ -183,9 +183,10 @@ namespace Calmelia.CanSnifferModel
 
                                 // Runners are deduplicated on data, header and interval. Only the
                                 // first such runner is hooked to the cyclic timer and tracked, and
-                                // a new equal one is disposed.
-                                if (this.sendRunners.Find(x => (x.Data == sendRunner.Data) && (x.Header == sendRunner.Header)
-                                    && (x.TimeInterval == sendRunner.TimeInterval)) == null)
+                                // a new equal one is disposed, its command taking the first.
+                                StandardSendRunner equalSendRunner = this.sendRunners.Find(x => (x.Data == sendRunner.Data) && (x.Header == sendRunner.Header)
+                                    && (x.TimeInterval == sendRunner.TimeInterval));
+                                if (equalSendRunner == null)
                                 {
                                     this.sendRunners.Add(sendRunner);
                                     this.timeManagerForCyclicSending.Elapsed += sendRunner.Run;
@@ -193,6 +194,7 @@ namespace Calmelia.CanSnifferModel
                                 else
                                 {
                                     sendRunner.Dispose();
+                                    sendRunner = equalSendRunner;
                                 }
 
                                 // LoopSend runs until stopped. The limited kinds carry the hit
@@ -284,11 +286,16 @@ namespace Calmelia.CanSnifferModel
             }
 
             // Detaches from the script runner, so stop notifications no longer reach a disposed
-            // factory.
+            // factory, and unhooks and disposes the runners of the last parse.
             if (disposing)
             {
                 // free other state (managed objects).
                 this.scriptRunner.PropertyChanged -= this.OnScriptStopped;
+                foreach (SendRunner sr in this.sendRunners)
+                {
+                    this.timeManagerForCyclicSending.Elapsed -= sr.Run;
+                    sr.Dispose();
+                }
             }
 
             this.disposed = true;

@@ -215,6 +215,19 @@ namespace Calmelia.CanSnifferModel.Tests
         }
 
         [Fact]
+        public void SecondOfTwoEqualCyclicLinesSends()
+        {
+            using (var bench = new Bench("COM59"))
+            {
+                // The first line never starts its cyclic send; the second is equal to it.
+                bench.Start("0>> 20: 200 01\n>> 20: 200 01\n> 300: 124 02");
+
+                Assert.True(Wait.Until(() => bench.Headers.Contains(0x24)));
+                Assert.Contains((byte)0x00, bench.Headers);
+            }
+        }
+
+        [Fact]
         public void MicroTimerManagerKeepsTheIntervalItIsGiven()
         {
             var timeManager = new ScriptTimeManagerWithMicroTimer();
