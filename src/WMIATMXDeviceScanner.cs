@@ -127,66 +127,41 @@ namespace Calmelia.CanSnifferModel
             // are queued by the lock and each then runs a full scan.
             if (!IsScanning)
             {
-                lock (synchObject)
+                try
                 {
-                    IsScanning = true;
+                    lock (synchObject)
+                    {
+                        IsScanning = true;
                                      
 
-                    List<CalmeliaSnifferDeviceSpec> coms = new List<CalmeliaSnifferDeviceSpec>();
-                    List<ScannerModule> deviceNames = new List<ScannerModule>();
-                    // Takes the first COM name in the caption, so "Serial Port (COM7)" gives COM7.
-                    Regex portRegex = new Regex(@"(COM\d+)");
-                    try
-                    {
-                        ManagementObjectSearcher wSearcher = new ManagementObjectSearcher("root\\CIMV2",
-                                                                                          "SELECT * FROM Win32_PnPEntity");
-                        foreach (ManagementObject mObject in wSearcher.Get())
-                        {
-                            object deviceId = mObject["PNPDeviceID"];
-                            if (deviceId != null)
-                            {
-                                foreach (DeviceInfo di in AvailableDevices)
-                                {
-                                    if (deviceId.ToString().StartsWith(di.deviceId))
-                                    {
-                                        object caption = mObject["Caption"];
-                                        if (caption != null)
-                                        {
-                                            Match m = portRegex.Match(caption.ToString());
-                                            if (m.Success)
-                                            {
-                                                deviceNames.Add(new ScannerModule(m.Value, di.baudRate, timeout, di.connectionTimeout, di.deviceType));
-                                                // One probe per entity: later profiles are not
-                                                // checked once one matched and gave a port name.
-                                                break;
-                                            }
-                                        }
-                                    }
-                                }
-                            }
-                        }
-                    }
-                    catch (ManagementException)
-                    {
-                        // Reached only when the Plug and Play query throws ManagementException;
-                        // modules collected before the throw stay in deviceNames.
+                        List<CalmeliaSnifferDeviceSpec> coms = new List<CalmeliaSnifferDeviceSpec>();
+                        List<ScannerModule> deviceNames = new List<ScannerModule>();
+                        // Takes the first COM name in the caption, so "Serial Port (COM7)" gives COM7.
+                        Regex portRegex = new Regex(@"(COM\d+)");
                         try
                         {
-                            ManagementObjectSearcher wSearcher = new ManagementObjectSearcher("root\\WMI",
-                                                                                          "SELECT * FROM MSSerial_PortName");
+                            ManagementObjectSearcher wSearcher = new ManagementObjectSearcher("root\\CIMV2",
+                                                                                              "SELECT * FROM Win32_PnPEntity");
                             foreach (ManagementObject mObject in wSearcher.Get())
                             {
-                                object deviceId = mObject["InstanceName"];
+                                object deviceId = mObject["PNPDeviceID"];
                                 if (deviceId != null)
                                 {
-                                    foreach (DeviceInfo di in FallBackAvailableDevices)
+                                    foreach (DeviceInfo di in AvailableDevices)
                                     {
                                         if (deviceId.ToString().StartsWith(di.deviceId))
                                         {
-                                            object portName = mObject["PortName"];
-                                            if (portName != null)
+                                            object caption = mObject["Caption"];
+                                            if (caption != null)
                                             {
-                                                deviceNames.Add(new ScannerModule(portName.ToString(), di.baudRate, timeout, di.connectionTimeout, di.deviceType));
+                                                Match m = portRegex.Match(caption.ToString());
+                                                if (m.Success)
+                                                {
+                                                    deviceNames.Add(new ScannerModule(m.Value, di.baudRate, timeout, di.connectionTimeout, di.deviceType));
+                                                    // One probe per entity: later profiles are not
+                                                    // checked once one matched and gave a port name.
+                                                    break;
+                                                }
                                             }
                                         }
                                     }
@@ -195,39 +170,74 @@ namespace Calmelia.CanSnifferModel
                         }
                         catch (ManagementException)
                         {
-                            // Last resort without device ids: each round builds fresh modules for
-                            // the ports not yet confirmed, starts them all and waits for them.
-                            string[] ports = SerialPort.GetPortNames();
-                            foreach (DeviceInfo di in OldAvailableDevices)
+                            // Reached only when the Plug and Play query throws ManagementException;
+                            // modules collected before the throw stay in deviceNames.
+                            try
                             {
-                                deviceNames = ports.Where(x => !coms.Exists(y => y.COMName == x)).Select(x => new ScannerModule(x, di.baudRate, timeout, di.connectionTimeout, di.deviceType)).ToList();
-                                deviceNames.ForEach(x => x.Start());
-                                // Waits on this thread with 1 ms sleeps until every module reports
-                                // ScanningEnded.
-                                while (deviceNames.Any(x => !x.ScanningEnded))
+                                ManagementObjectSearcher wSearcher = new ManagementObjectSearcher("root\\WMI",
+                                                                                              "SELECT * FROM MSSerial_PortName");
+                                foreach (ManagementObject mObject in wSearcher.Get())
                                 {
-                                    Thread.Sleep(1);
+                                    object deviceId = mObject["InstanceName"];
+                                    if (deviceId != null)
+                                    {
+                                        foreach (DeviceInfo di in FallBackAvailableDevices)
+                                        {
+                                            if (deviceId.ToString().StartsWith(di.deviceId))
+                                            {
+                                                object portName = mObject["PortName"];
+                                                if (portName != null)
+                                                {
+                                                    deviceNames.Add(new ScannerModule(portName.ToString(), di.baudRate, timeout, di.connectionTimeout, di.deviceType));
+                                                }
+                                            }
+                                        }
+                                    }
                                 }
-                                coms.AddRange(deviceNames.Where(x => x.Acknowledge).Select(x => x.CalmeliaDeviceSpec));
                             }
-                            // This path publishes its result and clears IsScanning itself,
-                            // returning while still holding the lock.
-                            devices = coms;
-                            NotifyPropertyChange("COMs");
-                            IsScanning = false;
-                            return;
+                            catch (ManagementException)
+                            {
+                                // Last resort without device ids: each round builds fresh modules for
+                                // the ports not yet confirmed, starts them all and waits for them.
+                                string[] ports = SerialPort.GetPortNames();
+                                foreach (DeviceInfo di in OldAvailableDevices)
+                                {
+                                    deviceNames = ports.Where(x => !coms.Exists(y => y.COMName == x)).Select(x => new ScannerModule(x, di.baudRate, timeout, di.connectionTimeout, di.deviceType)).ToList();
+                                    deviceNames.ForEach(x => x.Start());
+                                    // Waits on this thread with 1 ms sleeps until every module reports
+                                    // ScanningEnded.
+                                    while (deviceNames.Any(x => !x.ScanningEnded))
+                                    {
+                                        Thread.Sleep(1);
+                                    }
+                                    coms.AddRange(deviceNames.Where(x => x.Acknowledge).Select(x => x.CalmeliaDeviceSpec));
+                                }
+                                // This path publishes its result and clears IsScanning itself,
+                                // returning while still holding the lock.
+                                devices = coms;
+                                NotifyPropertyChange("COMs");
+                                IsScanning = false;
+                                return;
+                            }
                         }
-                    }
 
-                    // All probes are started before waiting, and only modules that set Acknowledge
-                    // contribute their CalmeliaDeviceSpec.
-                    deviceNames.ForEach(x => x.Start());
-                    while (deviceNames.Any(x => !x.ScanningEnded))
-                    {
-                        Thread.Sleep(1);
+                        // All probes are started before waiting, and only modules that set Acknowledge
+                        // contribute their CalmeliaDeviceSpec.
+                        deviceNames.ForEach(x => x.Start());
+                        while (deviceNames.Any(x => !x.ScanningEnded))
+                        {
+                            Thread.Sleep(1);
+                        }
+                        coms.AddRange(deviceNames.Where(x => x.Acknowledge).Select(x => x.CalmeliaDeviceSpec));
+                        devices = coms;
                     }
-                    coms.AddRange(deviceNames.Where(x => x.Acknowledge).Select(x => x.CalmeliaDeviceSpec));
-                    devices = coms;
+                }
+                catch
+                {
+                    // A failure other than ManagementException ends the scan too, so a later Scan
+                    // runs again; the exception goes on to the caller.
+                    IsScanning = false;
+                    throw;
                 }
                 // Notifications go out after the lock is released, on the thread that called Scan.
                 NotifyPropertyChange("COMs");

@@ -3,9 +3,9 @@
  * off Windows. It holds only what the library calls, over an in-process table of devices that a
  * caller fills through ManagementTable: rows of a WMI class under a scope, such as Win32_PnPEntity
  * (PNPDeviceID, Caption) under root\CIMV2 or MSSerial_PortName (InstanceName, PortName) under
- * root\WMI. A class can be made to answer with ManagementException. Adding a row raises the started
- * watchers of __InstanceCreationEvent for its class; removing one raises those of
- * __InstanceDeletionEvent.
+ * root\WMI. A class can be made to answer with ManagementException, or with another exception
+ * (a COM error, say). Adding a row raises the started watchers of __InstanceCreationEvent for its
+ * class; removing one raises those of __InstanceDeletionEvent.
  */
 using System;
 using System.Collections.Generic;
@@ -55,7 +55,7 @@ namespace System.Management
     {
         private static readonly object synchObject = new object();
         private static readonly List<ManagementObject> rows = new List<ManagementObject>();
-        private static readonly HashSet<string> failingClasses = new HashSet<string>();
+        private static readonly Dictionary<string, Exception> failingClasses = new Dictionary<string, Exception>();
         private static readonly List<ManagementEventWatcher> watchers = new List<ManagementEventWatcher>();
 
         public static ManagementObject Add(string scope, string className, Dictionary<string, object> properties)
@@ -77,14 +77,15 @@ namespace System.Management
         }
 
         /// <summary>
-        /// Makes the class answer every query with ManagementException, or stops it doing so.
+        /// Makes the class answer every query with the exception (ManagementException when none is
+        /// given), or stops it doing so.
         /// </summary>
-        public static void SetFailing(string className, bool failing)
+        public static void SetFailing(string className, bool failing, Exception exception = null)
         {
             lock (synchObject)
             {
                 if (failing)
-                    failingClasses.Add(className);
+                    failingClasses[className] = exception ?? new ManagementException("Class " + className + " is not available");
                 else
                     failingClasses.Remove(className);
             }
@@ -106,8 +107,9 @@ namespace System.Management
         {
             lock (synchObject)
             {
-                if (failingClasses.Contains(className))
-                    throw new ManagementException("Class " + className + " is not available");
+                Exception exception;
+                if (failingClasses.TryGetValue(className, out exception))
+                    throw exception;
                 return rows.Where(x => string.Equals(x.Scope, scope, StringComparison.OrdinalIgnoreCase) && x.ClassName == className).ToList();
             }
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management;
+using System.Runtime.InteropServices;
 using System.Text;
 using Calmelia.CanSnifferModel;
 using StandIns;
@@ -148,6 +149,22 @@ namespace Calmelia.CanSnifferModel.Tests
                 Assert.Equal(new[] { "IsScanning:True", "COMs", "IsScanning:False" }, Scan(portsScanner));
                 Assert.Empty(portsScanner.COMs);
             }
+        }
+
+        [Fact]
+        public void ScanThatFailedCanRunAgain()
+        {
+            Sniffer("COM38", SnifferDeviceTypes.SOLROVEL960, Encoding.ASCII.GetBytes("abc"));
+            PlugAndPlay("FTDIBUS\\A", "COM38");
+            ManagementTable.SetFailing("Win32_PnPEntity", true, new COMException("The RPC server is unavailable"));
+            var scanner = new WMIATMXDeviceScanner(AnswerTimeout);
+
+            Assert.Throws<COMException>(() => scanner.Scan());
+            Assert.False(scanner.IsScanning);
+
+            ManagementTable.SetFailing("Win32_PnPEntity", false);
+            scanner.Scan();
+            Assert.Equal("COM38", Assert.Single(scanner.COMs).COMName);
         }
 
         [Fact]
