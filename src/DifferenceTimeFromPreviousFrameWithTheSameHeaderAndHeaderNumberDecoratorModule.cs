@@ -159,10 +159,14 @@ namespace Calmelia.CanSnifferModel
                 else
                 {
                     // First frame of a new length, source or special-property combination under an
-                    // existing key: zero gap and a new list entry.
+                    // existing key: zero gap and a new list entry. A frame that lacks a special
+                    // property can never be matched, so it is not kept.
                     decorator.AdditionalProperties.TryAdd(differenceTimeProperty, new TimeSpan(0));
 
-                    lastHeaderDecoratorList.Add(decorator);
+                    if (specialProperties.TrueForAll(x => decorator.AdditionalProperties.ContainsKey(x)))
+                    {
+                        lastHeaderDecoratorList.Add(decorator);
+                    }
                 }
             }
             else
