@@ -81,12 +81,12 @@ namespace quanoLio
         /// <param name="repeat">if True start a periodic timer</param>
         public void Start(uint ms, bool repeat)
         {
-            // Kills any earlier event, so restarting never leaves two native timers firing into
-            // the same handler.
-            Stop();
             fuEvent fe = repeat ? fuEvent.TIME_PERIODIC : fuEvent.TIME_ONESHOT;
             lock (synchObject)
             {
+                // Kills any earlier event under the same lock, so restarting, even from two
+                // threads at once, never leaves two native timers firing into the same handler.
+                Stop();
                 id = timeSetEvent(ms, 1, thisCB, UIntPtr.Zero, (uint)fe);
                 // A zero id is how timeSetEvent reports that no timer was created.
                 if (id == 0)
@@ -134,10 +134,9 @@ namespace quanoLio
         {
             if (!this.disposed)
             {
-                if (disposing)
-                {
-                    Stop();
-                }
+                // The native timer is killed on both paths, so winmm never calls back into a
+                // collected timer.
+                Stop();
             }
             this.disposed = true;
         }

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Calmelia.CanSnifferModel;
 using MPProject.CommunicationClassLibrary;
@@ -260,6 +261,28 @@ namespace Calmelia.CanSnifferModel.Tests
             Assert.InRange(count, 50, 260);
             Assert.Equal(count, times.Count);
             Assert.Equal(Enumerable.Range((int)times.First(), count).Select(x => (long)x), times);
+        }
+
+        [Fact]
+        public void MMTimerManagerThatNobodyHoldsStopsTicking()
+        {
+            var times = new ConcurrentQueue<long>();
+            StartAndForget(times);
+            Assert.True(Wait.Until(() => times.Count > 10));
+
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Thread.Sleep(20);
+            int count = times.Count;
+            Thread.Sleep(50);
+
+            Assert.Equal(count, times.Count);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void StartAndForget(ConcurrentQueue<long> times)
+        {
+            new MMTimerManager().Elapsed += (sender, e) => times.Enqueue(e.Time);
         }
 
         [Fact]
