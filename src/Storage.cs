@@ -115,19 +115,27 @@ namespace Calmelia.CanSnifferModel
         /// <summary>
         /// Frames gather in frameList while the queue has items, and the lock is taken only once
         /// the queue is empty. While transfer is stopped the batch keeps growing and is filed after
-        /// StartTransfer, so paused frames are held, not dropped.
+        /// StartTransfer, so paused frames are held, not dropped, unless Clear comes first.
         /// </summary>
         private void Run()
         {
             var frameList = new List<T>();
+            var queue = newFrames;
             while (true)
             {
-                if (newFrames.TryDequeue(out var f))
+                if (queue.TryDequeue(out var f))
                     frameList.Add(f);
                 else
                 {
                     lock (synchObject)
                     {
+                        // Clear replaced the queue: the batch taken from the old one is dropped
+                        // with it.
+                        if (queue != newFrames)
+                        {
+                            frameList.Clear();
+                            queue = newFrames;
+                        }
                         if (frameList.Any() && !stopTransfer)
                         {
                             var frames = new List<T>();
@@ -217,7 +225,8 @@ namespace Calmelia.CanSnifferModel
         {
             lock (synchObject)
             {
-                // Frames still waiting in the old queue are discarded.
+                // Frames still waiting in the old queue, or taken from it into the loop's batch,
+                // are discarded.
                 newFrames = new ConcurrentQueue<T>();
                 ClearPages();
                 CurrentPage = new Page<T>();

@@ -263,6 +263,17 @@ namespace Calmelia.CanSnifferModel.Tests
             storage.Clear();
             Assert.Single(storage.Pages);
             Assert.Equal(new[] { "page", "page", "cleared" }, events);
+
+            // Frames held while stopped are gone with a Clear.
+            storage.StopTransfer();
+            storage.GetFrames(null, new FrameReceivedEventArgs<FrameLLC>(new[] { Can(0x101) }));
+            Thread.Sleep(50);
+            storage.Clear();
+            storage.StartTransfer();
+            storage.GetFrames(null, new FrameReceivedEventArgs<FrameLLC>(new[] { Can(0x102) }));
+            Assert.True(Wait.Until(() => all.Count >= 9));
+            Thread.Sleep(20);
+            Assert.Equal("102", Headers(storage.CurrentPage.Data));
         }
 
         [Fact]
