@@ -77,8 +77,8 @@ namespace Calmelia.CanSnifferModel
                         {
                             // Checking the flag under the lock lets only one thread advance the
                             // script, even when the parser thread, the drain thread and the
-                            // timeout all find frames at once.
-                            if (!this.isFrameReceived)
+                            // timeout all find frames at once; after a timeout none does.
+                            if (!this.isFrameReceived && this.receivingStarted)
                             {
                                 this.IsFrameReceived = true;
 
@@ -111,6 +111,7 @@ namespace Calmelia.CanSnifferModel
             {
                 if (!this.IsFrameReceived)
                 {
+                    this.receivingStarted = false;
                     this.frameParser.FramesReceived -= this.OnFramesReceived;
                     this.NotifyAction(Events.Finish);
 
