@@ -89,7 +89,9 @@ namespace Calmelia.CanSnifferModel
         /// </summary>
         public bool Send()
         {
-            if (downloadMode == false)
+            // Taking the lock here without waiting tells at once whether a download runs, even
+            // for two callers that come together.
+            if (downloadMode == false && Monitor.TryEnter(synchObject))
             {
                 bool success = true;
 
@@ -98,6 +100,8 @@ namespace Calmelia.CanSnifferModel
                 {
                     downloadMode = true;
                     frameQueue = new ConcurrentQueue<List<FrameLLC>>();
+                    // An answer that came after the last download timed out left the event set.
+                    autoResetEvent.Reset();
 
                     // Script numbers from 0 to maxScriptNumber − 1 are requested in order and sent
                     // as bytes. The first number with no answer within the timeout ends the loop
@@ -114,6 +118,7 @@ namespace Calmelia.CanSnifferModel
                     downloadMode = false;
                     list = frameQueue.ToList();
                 }
+                Monitor.Exit(synchObject);
                 // Raised outside the lock, and raised on failure as well, carrying whatever lists
                 // arrived.
                 FireConfigurationReceived(list, success);
