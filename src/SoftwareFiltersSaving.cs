@@ -41,13 +41,16 @@ namespace Calmelia.CanSnifferModel
         {
             // Overwrites the file using ASCII, so any non-ASCII character is written as '?'.
             // Comment and IsUsed are not written, so a round trip through Load loses them.
-            StreamWriter fSw = new StreamWriter(fileName, false, Encoding.ASCII);
-            foreach (var filter in softwareFiltersManager.Filters)
+            // The using block closes the file even when a write fails.
+            using (StreamWriter fSw = new StreamWriter(fileName, false, Encoding.ASCII))
             {
-                String line = filter.FilterForm;
-                fSw.WriteLine(line);
+                foreach (var filter in softwareFiltersManager.Filters)
+                {
+                    String line = filter.FilterForm;
+                    fSw.WriteLine(line);
+                }
+                fSw.Close();
             }
-            fSw.Close();
         }
 
         /// <summary>
