@@ -149,13 +149,14 @@ namespace Calmelia.CanSnifferModel.Tests
                 Assert.Equal(new byte[] { 0x23 }, bench.Headers);
                 Assert.True(bench.Runner.Start());
                 Assert.True(Wait.Until(() => bench.Runner.State == CommandStates.None));
+                Assert.True(Wait.Until(() => bench.Headers.Count >= 4));
                 Thread.Sleep(50);
                 Assert.Equal(new byte[] { 0x23, 0x23, 0x24, 0x25 }, bench.Headers);
 
                 bench.Runner.Pause();
                 Assert.Equal(CommandStates.None, bench.Runner.State);
                 Assert.True(bench.Runner.Start());
-                Assert.True(Wait.Until(() => bench.Headers.Count == 5));
+                Assert.True(Wait.Until(() => bench.Headers.Count >= 5));
                 bench.Runner.Pause();
                 bench.Runner.Stop();
                 Assert.Equal(CommandStates.None, bench.Runner.State);
