@@ -96,7 +96,7 @@ namespace Calmelia.CanSnifferModel
                 bool success = true;
 
                 List<List<FrameLLC>> list;
-                lock (synchObject)
+                try
                 {
                     downloadMode = true;
                     frameQueue = new ConcurrentQueue<List<FrameLLC>>();
@@ -118,7 +118,10 @@ namespace Calmelia.CanSnifferModel
                     downloadMode = false;
                     list = frameQueue.ToList();
                 }
-                Monitor.Exit(synchObject);
+                finally
+                {
+                    Monitor.Exit(synchObject);
+                }
                 // Raised outside the lock, and raised on failure as well, carrying whatever lists
                 // arrived.
                 FireConfigurationReceived(list, success);
