@@ -136,7 +136,7 @@ namespace Calmelia.CanSnifferModel
                 }
                 // Each value is added as milliseconds (10000 ticks each), so log times are deltas;
                 // for example, 0.5 then 1.5 give 0.5 ms and 2 ms.
-                timeSpan = timeSpan.Add(new TimeSpan((long)(time * 10000)));
+                timeSpan = timeSpan.Add(new TimeSpan((long)(time * TimeSpan.TicksPerMillisecond)));
                 if (frameLLC is FrameCanDataDecorator)
                 {
                     (frameLLC as FrameCanDataDecorator).AdditionalProperties.TryAdd(additionalPropertyName, timeSpan);

@@ -174,9 +174,9 @@ namespace Calmelia.CanSnifferModel
 
         public void ScanDevices()
         {
-            // Replaces the whole device list using the two fixed numbers shown, and notifies
+            // Replaces the whole device list using the two fixed ids of ConstValues, and notifies
             // DFUDevices.
-            DFUDevices = firmwareUpdateDevicesFinder.FindDFU_Devices(0x483, 0xDF11);
+            DFUDevices = firmwareUpdateDevicesFinder.FindDFU_Devices(ConstValues.FDU_VID, ConstValues.FDU_PID);
         }
 
         private void OnFirmwareUpdateProggress(object sender, FirmwareUpdateProgressEventArgs e)

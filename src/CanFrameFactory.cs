@@ -14,7 +14,7 @@ namespace Calmelia.CanSnifferModel
 {
 	public class CanFrameFactory : IFrameParsingFactory<FrameLLC>
 	{
-		private static List<byte> synchValues = new List<byte>() { 0x43, 0x63, 0x05 };
+		private static List<byte> synchValues = new List<byte>() { FrameLLC.Synch, FrameLLC.SynchForInterfaceResponse, FrameLLC.StrangeSynchForSOLROVEL960 };
 
 		public bool CreateFrame(IEnumerable<byte> data, out FrameLLC frame, out int bytesTaken)
 		{
@@ -40,7 +40,7 @@ namespace Calmelia.CanSnifferModel
 			byte scp;
 
 			// After a leading 0x05 the control byte sits at index 2 instead of 1.
-			if (dataBytes[0] == 0x05)
+			if (dataBytes[0] == FrameLLC.StrangeSynchForSOLROVEL960)
 			{
 				scp = dataBytes[SynchLength + 1];
 			}
@@ -51,7 +51,7 @@ namespace Calmelia.CanSnifferModel
 
 			// Control bits: bit 7 gives 4 or 2 data-code bytes, bit 5 adds a 2-byte id, bit 6
 			// marks configuration, and the low nibble is the payload length.
-			if (dataBytes[0] == 0x43 || (dataBytes[0] == 0x63 && (scp & 0x40) == 0))
+			if (dataBytes[0] == FrameLLC.Synch || (dataBytes[0] == FrameLLC.SynchForInterfaceResponse && (scp & 0x40) == 0))
 			{
 				int dataLenghtCode = (scp >> 7) == 1 ? 4 : 2;
 				bool _16bitFrame = ((scp >> 5) & 1) == 1;
@@ -62,7 +62,7 @@ namespace Calmelia.CanSnifferModel
 				// and 12 bytes are taken.
 				int frameLength = 1 + (_16bitFrame ? 2 : 0) + dataLenghtCode + length + SynchLength;
 
-				if (frameLength >= (17 - 0))
+				if (frameLength >= FrameCanData.MaxFrameLength)
 				{
 					bytesTaken = 1;
 					return false;
@@ -89,11 +89,11 @@ namespace Calmelia.CanSnifferModel
 						// The bytes are reversed so that byte 2 becomes the high byte on a
 						// little-endian machine.
 						UInt16 id = BitConverter.ToUInt16(frameIdBytes.Reverse().ToArray(), 0);
-						frame = new FrameCanData(scp, frameDataBytes, frameDataCodeBytes, id, dataBytes[0] == 0x63);
+						frame = new FrameCanData(scp, frameDataBytes, frameDataCodeBytes, id, dataBytes[0] == FrameLLC.SynchForInterfaceResponse);
 					}
 					else if (!configurationFrame)
 					{
-						frame = new FrameCanData(scp, frameDataBytes, frameDataCodeBytes, 0, dataBytes[0] == 0x63);
+						frame = new FrameCanData(scp, frameDataBytes, frameDataCodeBytes, 0, dataBytes[0] == FrameLLC.SynchForInterfaceResponse);
 					}
 					else
 					{
@@ -118,13 +118,13 @@ namespace Calmelia.CanSnifferModel
 				return false;
 			}
 
-			else if (dataBytes[0] == 0x63 || dataBytes[0] == 0x5)
+			else if (dataBytes[0] == FrameLLC.SynchForInterfaceResponse || dataBytes[0] == FrameLLC.StrangeSynchForSOLROVEL960)
 			{
 				// shift moves the fixed positions by one when 0x05 precedes 0x63.
 				int shift = 0;
-				if (dataBytes[0] == 0x5)
+				if (dataBytes[0] == FrameLLC.StrangeSynchForSOLROVEL960)
 				{
-					if (dataBytes[1] != 0x63)
+					if (dataBytes[1] != FrameLLC.SynchForInterfaceResponse)
 					{
 						bytesTaken = 1;
 						return false;
@@ -141,12 +141,12 @@ namespace Calmelia.CanSnifferModel
 					// takes 7 bytes.
 					if (dataBytes.Length >= 4 && (scp & 0xF0) == 0x40)
 					{
-						if (dataBytes[2] != 0x6F || dataBytes[3] != 0x6B)
+						if (dataBytes[2] != FrameCanAcknowledge.FirstDataByte || dataBytes[3] != FrameCanAcknowledge.SecondDataByte)
 						{
 							int length1 = scp & 0x0F;
 							
 							int frameLength1 = length1 + 4;
-							if (frameLength1 >= (17 - 0))
+							if (frameLength1 >= FrameCanData.MaxFrameLength)
 							{
 								bytesTaken = 1;
 								return false;
@@ -166,10 +166,10 @@ namespace Calmelia.CanSnifferModel
 									{
 										switch (dataBytes[2])
 										{
-											case (byte)0b00001000:
+											case (byte)CommandTypes.Aknowledge:
 												frame = new FrameCanAcknowledge(scp, frameDataBytes, SnifferDeviceTypes.SOLROVEL965, true);
 												break;
-											case (byte)0b00011000:
+											case (byte)CommandTypes.SerialNumber:
 												frame = new FrameCanSerialNumberAcknowledge(scp, frameDataBytes);
 												break;
 											default:
@@ -227,7 +227,7 @@ namespace Calmelia.CanSnifferModel
 				// byte; the device type follows from shift.
 				if (dataBytes.Length >= 8)
 				{
-					if (dataBytes[2 + shift] != 0x6F || dataBytes[3 + shift] != 0x6B)
+					if (dataBytes[2 + shift] != FrameCanAcknowledge.FirstDataByte || dataBytes[3 + shift] != FrameCanAcknowledge.SecondDataByte)
 					{
 						bytesTaken = 1;
 						return false;

@@ -102,7 +102,7 @@ namespace Calmelia.CanSnifferModel
 
         private static byte[] GenerateData(byte[] versionID, CANSpeed canSpeed)
         {
-            var list = new List<byte>() { (byte)(0x40 + (byte)canSpeed), 0x6f, 0x6b };
+            var list = new List<byte>() { (byte)(0x40 + (byte)canSpeed), FirstDataByte, SecondDataByte };
             list.AddRange(versionID);
             return list.ToArray();
         }

@@ -70,7 +70,7 @@ namespace Calmelia.CanSnifferModel
                 {
                     // The loop runs once, so only index 0 gets the lead byte, and i leaves the
                     // loop at 1.
-                    a[i] = 0x43;
+                    a[i] = Synch;
                 }
 
                 a[i++] = Flag;
