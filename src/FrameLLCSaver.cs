@@ -51,7 +51,7 @@ namespace Calmelia.CanSnifferModel
             // the modules see all pages in order.
             var decoratingManagement = new FrameCanDataDecoratingManagement();
             decoratingManagement.AddDecoratingModules(
-                new DifferenceTimeDecoratingModule("T", "DT")
+                new DifferenceTimeDecoratingModule(ConstValues.TimeDecoratingProperty, ConstValues.DifferenceTimeDecoratingProperty)
                 );
 
             foreach (var page in pages)

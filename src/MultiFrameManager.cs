@@ -52,7 +52,7 @@ namespace Calmelia.CanSnifferModel
                             // empty string.
                             frameLLCSender.Send(new FrameCanData(StringConversionExtension.StringToByteArray(MultiFrameSettings.Data ?? string.Empty),
                                 MultiFrameSettings.MultiFrameMode == MultiFrameModes.DefinedHeader ?
-                                    StringConversionExtension.StringToByteArrayHeader(MultiFrameSettings.Header ?? string.Empty, 'l') :
+                                    StringConversionExtension.StringToByteArrayHeader(MultiFrameSettings.Header ?? string.Empty, ConstValues.LongHeaderFormat) :
                                     SwapTheLeastSignificantBytes(canData.Header), false));
                         }
                     }

@@ -30,8 +30,8 @@ namespace Calmelia.CanSnifferModel
             TimeLoaderDecorator frameLoader = new TimeLoaderDecorator(new BasicFrameLoader(
                 new string[] { "\t", " " },
                 new string[] { "\t", " " },
-                'l'),
-                                                     "T", ':');
+                ConstValues.LongHeaderFormat),
+                                                     ConstValues.TimeDecoratingProperty, ':');
 
             List<IScriptCommand> commands = new List<IScriptCommand>();
 
@@ -119,7 +119,7 @@ namespace Calmelia.CanSnifferModel
                     {
                         // A line without a T value keeps the previous time, so its interval comes
                         // out as 0 ms.
-                        if (frameCanData.AdditionalProperties.TryGetValue("T", out object time) && time is TimeSpan)
+                        if (frameCanData.AdditionalProperties.TryGetValue(ConstValues.TimeDecoratingProperty, out object time) && time is TimeSpan)
                         {
                             currentFrameTimeStamp = (TimeSpan)time;
                         }
