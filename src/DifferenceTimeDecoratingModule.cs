@@ -77,8 +77,8 @@ namespace Calmelia.CanSnifferModel
                     if (lastFrameCanDecorator.AdditionalProperties.TryGetValue(timeKey, out lastValue) && lastValue is TimeSpan &&
                         decorator.AdditionalProperties.TryGetValue(timeKey, out value) && value is TimeSpan)
                     {
-                        TimeSpan lastTimeValue = (TimeSpan)(lastValue);
-                        TimeSpan timeValue = (TimeSpan)(value);
+                        TimeSpan lastTimeValue = (TimeSpan)lastValue;
+                        TimeSpan timeValue = (TimeSpan)value;
                         // An elapsed time that did not grow leaves the gap at zero rather than
                         // negative.
                         if (timeValue > lastTimeValue)

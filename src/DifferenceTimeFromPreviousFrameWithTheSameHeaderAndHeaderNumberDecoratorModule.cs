@@ -140,8 +140,8 @@ namespace Calmelia.CanSnifferModel
                             // If either frame lacks a TimeSpan under timeKey both stay zero, so
                             // the gap written is zero and the current frame still becomes the
                             // reference.
-                            timeValue = (TimeSpan)(value);
-                            lastTimeValue = (TimeSpan)(lastValue);
+                            timeValue = (TimeSpan)value;
+                            lastTimeValue = (TimeSpan)lastValue;
                         }
 
                         // A time earlier than the remembered one writes no gap and keeps the older

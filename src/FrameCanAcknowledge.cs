@@ -123,18 +123,18 @@ namespace Calmelia.CanSnifferModel
                 int i = 0;
 
                 if (DeviceType == SnifferDeviceTypes.SOLROVEL960)
-                    dataTemp[i++] = Convert.ToByte(StrangeSynchForSOLROVEL960);
-                dataTemp[i++] = Convert.ToByte(SynchForInterfaceResponse);
+                    dataTemp[i++] = StrangeSynchForSOLROVEL960;
+                dataTemp[i++] = SynchForInterfaceResponse;
 
-                dataTemp[i++] = (byte)(0x40 + (byte)(deviceConfiguration.CanSpeed));
-                dataTemp[i++] = Convert.ToByte(FirstDataByte);
-                dataTemp[i++] = Convert.ToByte(SecondDataByte);
+                dataTemp[i++] = (byte)(0x40 + (byte)deviceConfiguration.CanSpeed);
+                dataTemp[i++] = FirstDataByte;
+                dataTemp[i++] = SecondDataByte;
 
                 // The version is copied only when it fills all remaining bytes, and any extra
                 // bytes are cut off. A shorter version leaves the tail as zeros. Example: PCICAN
                 // with a 4-byte version fills bytes 4 to 7.
-                if (VersionId.Length >= ((8) - (i)))
-                    System.Buffer.BlockCopy(VersionId, 0, dataTemp, (i), ((8) - (i)));
+                if (VersionId.Length >= 8 - i)
+                    System.Buffer.BlockCopy(VersionId, 0, dataTemp, i, 8 - i);
 
                 return dataTemp;
             }

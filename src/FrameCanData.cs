@@ -143,7 +143,7 @@ namespace Calmelia.CanSnifferModel
                 int pos = 0;
                 //Header
                 for (; pos < SynchLength; pos++)
-                    result[pos] = Convert.ToByte(FrameLLC.Synch);
+                    result[pos] = FrameLLC.Synch;
 
                 result[pos++] = Flag;
                 Buffer.BlockCopy(Header, 0, result, pos, Header.Length);

@@ -61,13 +61,12 @@ namespace Calmelia.CanSnifferModel
         }
         private byte[] SwapTheLeastSignificantBytes(byte[] data)
         {
-            int num = data.Length;
-            byte[] array = new byte[num];
+            byte[] array = new byte[data.Length];
             // Works on a copy, so the received frame's header is not changed. For example, {0xF1,
             // 0x30, 0xDA, 0x18} becomes {0x30, 0xF1, 0xDA, 0x18}, and arrays shorter than two
             // bytes come back unchanged.
             Array.Copy(data, array, data.Length);
-            if (num >= 2)
+            if (data.Length >= 2)
             {
                 byte b = array[0];
                 array[0] = array[1];

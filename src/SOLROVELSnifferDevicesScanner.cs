@@ -103,7 +103,6 @@ namespace Calmelia.CanSnifferModel
                 IsScanning = true;
                 List<CalmeliaSnifferDeviceSpec> coms = new List<CalmeliaSnifferDeviceSpec>();
                 string[] comPorts = SerialPort.GetPortNames();
-                Stopwatch time = new Stopwatch();
 
                 foreach (var comSpeed in AvailableComSpeeds)
                 {

@@ -46,8 +46,7 @@ namespace Calmelia.CanSnifferModel
             {
                 foreach (var filter in softwareFiltersManager.Filters)
                 {
-                    String line = filter.FilterForm;
-                    fSw.WriteLine(line);
+                    fSw.WriteLine(filter.FilterForm);
                 }
                 fSw.Close();
             }

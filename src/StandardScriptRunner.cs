@@ -280,7 +280,7 @@ namespace Calmelia.CanSnifferModel
         {
             foreach (var commandObj in commandQueue.GetConsumingEnumerable())
             {
-                if (commandObj is IScriptCommand && scriptCommandIndexes.TryGetValue((IScriptCommand)(commandObj as ScriptCommand), out var commandCounter))
+                if (commandObj is IScriptCommand && scriptCommandIndexes.TryGetValue(commandObj as ScriptCommand, out var commandCounter))
                 {
                     lock (synchObject)
                     {

@@ -48,8 +48,8 @@ namespace Calmelia.CanSnifferModel
             {
                 try
                 {
-                    if ((ramCounter != null && (storage.Pages.Count()) * (long)OnePageEstimatedSize / 1e6 > removeCoeff * ramCounter.NextValue()) ||
-                        (ramCounter == null && (storage.Pages.Count()) * (long)OnePageEstimatedSize > totalBytes))
+                    if ((ramCounter != null && storage.Pages.Count() * (long)OnePageEstimatedSize / 1e6 > removeCoeff * ramCounter.NextValue()) ||
+                        (ramCounter == null && storage.Pages.Count() * (long)OnePageEstimatedSize > totalBytes))
                         if (storage.Pages.Count() > 1)
                             storage.RemoveWithoutLock(storage.Pages.First());
                 }

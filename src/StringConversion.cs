@@ -61,9 +61,7 @@ namespace Calmelia.CanSnifferModel
         {
             // Delegates with an empty separator, so the bytes run together: {0x0A, 0xFF} gives
             // "0aff".
-            string hexString = ByteArrayToString(data, string.Empty, numberSystem);
-
-            return hexString;
+            return ByteArrayToString(data, string.Empty, numberSystem);
         }
 
         /// <summary>

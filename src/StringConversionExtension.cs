@@ -238,7 +238,7 @@ namespace Calmelia.CanSnifferModel
             {
                 // Keeps only the low five bits of the most significant byte, so a long header fits
                 // in 29 bits: "FFFFFFFF" becomes 1F FF FF FF.
-                bytes[0] = (byte)(bytes[0] & (byte)31);  //extended CAN frame
+                bytes[0] = (byte)(bytes[0] & 31);  //extended CAN frame
             }
 
             // Reversal puts the least significant byte first: short "123" returns {0x23, 0x01},
@@ -252,7 +252,7 @@ namespace Calmelia.CanSnifferModel
         private static int GetHexVal(char hex)
         {
 
-            int val = (int)hex;
+            int val = hex;
             // Any character that is not a hex digit is replaced by '0', so it counts as 0 instead
             // of throwing.
             val = ((val >= '0') && (val <= '9')) || ((val >= 'a') && (val <= 'f')) || ((val >= 'A') && (val <= 'F')) ? val : '0';

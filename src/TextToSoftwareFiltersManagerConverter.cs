@@ -121,7 +121,7 @@ namespace Calmelia.CanSnifferModel
                     // after that sign. So ";7FF;abs" gives IsUsed false, form "7FF" and comment
                     // "abs", while "123" gives form "123" and an empty comment.
                     filterForm = new String(frame.Substring(calc).TakeWhile(x => (x != commentSign)).ToArray());
-                    comment = new String(frame.Substring(calc).SkipWhile(x => (x != commentSign)).ToArray()); ;
+                    comment = new String(frame.Substring(calc).SkipWhile(x => (x != commentSign)).ToArray());
 
                     if (comment.Any())
                     {

@@ -75,12 +75,11 @@ namespace Calmelia.CanSnifferModel
         {
             foreach (FrameLLC item in e.Frames)
             {
-                FrameCanData data = item as FrameCanData;
-                if (data != null)
+                FrameCanData itemData = item as FrameCanData;
+                if (itemData != null)
                 {
                     anyReceived = true;
 
-                    FrameCanData itemData = item as FrameCanData;
                     // The first frame only becomes the reference and is not counted.
                     if (lastFrame == null)
                     {
@@ -92,9 +91,9 @@ namespace Calmelia.CanSnifferModel
                         // The UInt16 cast keeps the difference modulo 65536, so a timestamp that
                         // wrapped still gives a small positive span. The integer division lets the
                         // branch run once the span reaches TimeDivider units.
-                        if (((UInt16)(itemData.TimeStamp - lastFrame.TimeStamp)) / TimeDivider >= 1)
+                        if ((UInt16)(itemData.TimeStamp - lastFrame.TimeStamp) / TimeDivider >= 1)
                         {
-                            int result = (int)Math.Round((counter / (((float)((UInt16)(itemData.TimeStamp - lastFrame.TimeStamp))) / TimeDivider)));
+                            int result = (int)Math.Round(counter / ((float)(UInt16)(itemData.TimeStamp - lastFrame.TimeStamp) / TimeDivider));
                             counter = 0;
                             Counter = result > 0 ? result : 1;
                             lastFrame = itemData;
