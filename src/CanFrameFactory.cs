@@ -143,22 +143,22 @@ namespace Calmelia.CanSnifferModel
 					{
 						if (dataBytes[2] != FrameCanAcknowledge.FirstDataByte || dataBytes[3] != FrameCanAcknowledge.SecondDataByte)
 						{
-							int length1 = scp & 0x0F;
+							int length = scp & 0x0F;
 							
-							int frameLength1 = length1 + 4;
-							if (frameLength1 >= FrameCanData.MaxFrameLength)
+							int frameLength = length + 4;
+							if (frameLength >= FrameCanData.MaxFrameLength)
 							{
 								bytesTaken = 1;
 								return false;
 							}
 
-							if (dataBytes.Length > frameLength1)
+							if (dataBytes.Length > frameLength)
 							{
-								if (dataBytes[frameLength1] == FrameLLC.CountCheckSum(dataBytes, 0, frameLength1 - 1))
+								if (dataBytes[frameLength] == FrameLLC.CountCheckSum(dataBytes, 0, frameLength - 1))
 								{
 
-									byte[] frameDataBytes = new byte[length1];
-									Buffer.BlockCopy(dataBytes, 4, frameDataBytes, 0, length1);
+									byte[] frameDataBytes = new byte[length];
+									Buffer.BlockCopy(dataBytes, 4, frameDataBytes, 0, length);
 
 									// True when the three low bits of byte 2 are clear; byte 2
 									// then selects the acknowledge kind.
@@ -210,7 +210,7 @@ namespace Calmelia.CanSnifferModel
 										}
 									}
 
-									bytesTaken = frameLength1 + 1;
+									bytesTaken = frameLength + 1;
 									return true;
 								}
 

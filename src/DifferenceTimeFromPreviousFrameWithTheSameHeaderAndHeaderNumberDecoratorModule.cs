@@ -73,24 +73,24 @@ namespace Calmelia.CanSnifferModel
 
             //FindSameDecorator returns the first decorator of the list with the same header length, source and special properties, or null
             //closure method:
-            Func<List<FrameCanDataDecorator>, FrameCanDataDecorator, FrameCanDataDecorator> FindSameDecorator = (HeaderDecoratorList, decorat) =>
+            Func<List<FrameCanDataDecorator>, FrameCanDataDecorator, FrameCanDataDecorator> FindSameDecorator = (headerDecoratorList, currentDecorator) =>
             {
-                object OneValue, SecondValue;
+                object currentValue, lastValue;
                 bool output=true;
 
-                foreach (FrameCanDataDecorator lastHeaderDecorator in HeaderDecoratorList)
+                foreach (FrameCanDataDecorator lastHeaderDecorator in headerDecoratorList)
                 {
-                    if (lastHeaderDecorator.Header.Length == decorat.Header.Length &&
-                        decorat.FrameSource == lastHeaderDecorator.FrameSource)
+                    if (lastHeaderDecorator.Header.Length == currentDecorator.Header.Length &&
+                        currentDecorator.FrameSource == lastHeaderDecorator.FrameSource)
                     {
                         output = true;
                         foreach (string specialProperty in specialProperties)
                         {
                             // A property missing on either frame counts as a mismatch, so a frame
                             // lacking a special property never matches a remembered one.
-                            if (!(decorat.AdditionalProperties.TryGetValue(specialProperty, out OneValue) &&
-                               lastHeaderDecorator.AdditionalProperties.TryGetValue(specialProperty, out SecondValue) &&
-                                OneValue.Equals(SecondValue)))
+                            if (!(currentDecorator.AdditionalProperties.TryGetValue(specialProperty, out currentValue) &&
+                               lastHeaderDecorator.AdditionalProperties.TryGetValue(specialProperty, out lastValue) &&
+                                currentValue.Equals(lastValue)))
                             {
                                 output = false;
                                 break;

@@ -119,24 +119,24 @@ namespace Calmelia.CanSnifferModel
                 // Eight bytes: for SOLROVEL960 an extra leading synch, then the response synch, 0x40
                 // plus the speed, and the two fixed bytes. This leaves three bytes for the version
                 // on SOLROVEL960 and four otherwise.
-                byte[] dataTemp = new byte[8];
+                byte[] result = new byte[8];
                 int i = 0;
 
                 if (DeviceType == SnifferDeviceTypes.SOLROVEL960)
-                    dataTemp[i++] = StrangeSynchForSOLROVEL960;
-                dataTemp[i++] = SynchForInterfaceResponse;
+                    result[i++] = StrangeSynchForSOLROVEL960;
+                result[i++] = SynchForInterfaceResponse;
 
-                dataTemp[i++] = (byte)(0x40 + (byte)deviceConfiguration.CanSpeed);
-                dataTemp[i++] = FirstDataByte;
-                dataTemp[i++] = SecondDataByte;
+                result[i++] = (byte)(0x40 + (byte)deviceConfiguration.CanSpeed);
+                result[i++] = FirstDataByte;
+                result[i++] = SecondDataByte;
 
                 // The version is copied only when it fills all remaining bytes, and any extra
                 // bytes are cut off. A shorter version leaves the tail as zeros. Example: PCICAN
                 // with a 4-byte version fills bytes 4 to 7.
                 if (VersionId.Length >= 8 - i)
-                    System.Buffer.BlockCopy(VersionId, 0, dataTemp, i, 8 - i);
+                    System.Buffer.BlockCopy(VersionId, 0, result, i, 8 - i);
 
-                return dataTemp;
+                return result;
             }
         }
 

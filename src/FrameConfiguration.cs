@@ -62,7 +62,7 @@ namespace Calmelia.CanSnifferModel
                 // The array is five fixed bytes plus the payload. For n = 2 it is 7 long: lead
                 // byte at 0, flag at 1, type at 2, command at 3, payload at 4–5 and checksum at 6,
                 // so every slot is written exactly once.
-                byte[] a = new byte[1 + HeaderLength + Data.Length + 2]; // first byte - BreakLine
+                byte[] result = new byte[1 + HeaderLength + Data.Length + 2]; // first byte - BreakLine
 
                 int i = 0;
                 // BreakLine
@@ -70,19 +70,19 @@ namespace Calmelia.CanSnifferModel
                 {
                     // The loop runs once, so only index 0 gets the lead byte, and i leaves the
                     // loop at 1.
-                    a[i] = Synch;
+                    result[i] = Synch;
                 }
 
-                a[i++] = Flag;
-                a[i++] = cfg_type;
-                a[i++] = cfg_cmd;
+                result[i++] = Flag;
+                result[i++] = cfg_type;
+                result[i++] = cfg_cmd;
 
-                System.Buffer.BlockCopy(Data, 0, a, i, Data.Length);
+                System.Buffer.BlockCopy(Data, 0, result, i, Data.Length);
 
                 // The checksum covers every byte before it, the lead byte included, so it must be
                 // computed after everything else is in place.
-                a[a.Length - 1] = FrameLLC.CountCheckSum(a, 0, a.Length - 1);
-                return a;
+                result[result.Length - 1] = FrameLLC.CountCheckSum(result, 0, result.Length - 1);
+                return result;
             }
             
         }

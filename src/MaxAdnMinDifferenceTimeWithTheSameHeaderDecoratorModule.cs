@@ -140,13 +140,13 @@ namespace Calmelia.CanSnifferModel
             if (decorator.AdditionalProperties.TryGetValue(differenceTimeKey, out diffObject) && diffObject is TimeSpan)
             {
                 TimeSpan difference = (TimeSpan)diffObject;
-                TimeSpan difference2;
+                TimeSpan storedDifference;
 
-                if (framesDict.TryGetValue(header, out difference2))
+                if (framesDict.TryGetValue(header, out storedDifference))
                 {
-                    if (maximum ? difference > difference2 : difference < difference2)
+                    if (maximum ? difference > storedDifference : difference < storedDifference)
                     {
-                        difference2 = difference;
+                        storedDifference = difference;
                         // Remove then Add simply overwrites the entry for this key.
                         framesDict.Remove(header);
                         framesDict.Add(header, difference);
@@ -157,11 +157,11 @@ namespace Calmelia.CanSnifferModel
                     // On a key's first frame the sentinel itself is stored and written, so the
                     // next gap always replaces it; for example the max goes MinValue, then 3 ms,
                     // and stays 3 ms when 2 ms follows.
-                    difference2 = maximum ? TimeSpan.MinValue : TimeSpan.MaxValue;
-                    framesDict.Add(header, difference2);
+                    storedDifference = maximum ? TimeSpan.MinValue : TimeSpan.MaxValue;
+                    framesDict.Add(header, storedDifference);
                 }
 
-                decorator.AdditionalProperties.TryAdd(key, difference2);
+                decorator.AdditionalProperties.TryAdd(key, storedDifference);
             }
         }
         public void Clear()

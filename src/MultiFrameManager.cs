@@ -61,18 +61,18 @@ namespace Calmelia.CanSnifferModel
         }
         private byte[] SwapTheLeastSignificantBytes(byte[] data)
         {
-            byte[] array = new byte[data.Length];
+            byte[] swapped = new byte[data.Length];
             // Works on a copy, so the received frame's header is not changed. For example, {0xF1,
             // 0x30, 0xDA, 0x18} becomes {0x30, 0xF1, 0xDA, 0x18}, and arrays shorter than two
             // bytes come back unchanged.
-            Array.Copy(data, array, data.Length);
+            Array.Copy(data, swapped, data.Length);
             if (data.Length >= 2)
             {
-                byte b = array[0];
-                array[0] = array[1];
-                array[1] = b;
+                byte first = swapped[0];
+                swapped[0] = swapped[1];
+                swapped[1] = first;
             }
-            return array;
+            return swapped;
         }
     }
 }

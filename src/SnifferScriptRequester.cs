@@ -191,23 +191,23 @@ namespace Calmelia.CanSnifferModel
                 {
                     var received = frame as FrameCanData;
 
-                    var x = frame as FrameScriptConfiguration;
-                    if (x != null)
-                        frameIntervalScriptConfiguration = x;
+                    var configuration = frame as FrameScriptConfiguration;
+                    if (configuration != null)
+                        frameIntervalScriptConfiguration = configuration;
 
                     if (frameIntervalScriptConfiguration != null)
                     {
-                        List<FrameLLC> frameTemp;
+                        List<FrameLLC> answer;
 
                         if ((received != null && received.ConfigurationResponse) ||
                                 (!frameIntervalScriptConfiguration.ScriptSetting))
                         {
-                            frameTemp = new List<FrameLLC>() { frameIntervalScriptConfiguration };
+                            answer = new List<FrameLLC>() { frameIntervalScriptConfiguration };
 
                             if (received != null)
-                                frameTemp.Add(received);
+                                answer.Add(received);
 
-                            frameQueue.Enqueue(frameTemp);
+                            frameQueue.Enqueue(answer);
 
                             frameIntervalScriptConfiguration = null;
                             received = null;

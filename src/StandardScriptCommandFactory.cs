@@ -45,7 +45,7 @@ namespace Calmelia.CanSnifferModel
             TimeSpan currentFrameTimeStamp = TimeSpan.FromTicks(100);
 
             TimeSpan prevFrameTimeStamp = TimeSpan.FromTicks(0);
-            Match commandSyntax;
+            Match commandMatch;
             CommandTypes commandType;
             uint commandLimitedHitsNumber;
 
@@ -58,7 +58,7 @@ namespace Calmelia.CanSnifferModel
                 // comment is never matched.
                 str = new string(str.TakeWhile(x => x != this.commentSign).ToArray());
 
-                commandSyntax = null;
+                commandMatch = null;
                 commandType = CommandTypes.None;
                 commandLimitedHitsNumber = 0;
 
@@ -66,9 +66,9 @@ namespace Calmelia.CanSnifferModel
                 // patterns are unanchored, so ">" matches any line that contains ">>" or "->".
                 foreach (KeyValuePair<CommandTypes, Regex> kv in StandardScriptCommandFactory.commandSyntax)
                 {
-                    commandSyntax = kv.Value.Match(str);
+                    commandMatch = kv.Value.Match(str);
 
-                    if (commandSyntax.Success)
+                    if (commandMatch.Success)
                     {
                         commandType = kv.Key;
 
@@ -85,7 +85,7 @@ namespace Calmelia.CanSnifferModel
                             // For example, "12 >>" leaves "12 ", which TryParse accepts because
                             // trailing spaces are allowed. A count that does not parse, such as
                             // one beyond the UInt32 range, falls back to one hit.
-                            if (!UInt32.TryParse(commandSyntax.Value.Substring(0, commandSyntax.Value.Length - 2), out commandLimitedHitsNumber))
+                            if (!UInt32.TryParse(commandMatch.Value.Substring(0, commandMatch.Value.Length - 2), out commandLimitedHitsNumber))
                             {
                                 commandLimitedHitsNumber = 1;
 
@@ -96,7 +96,7 @@ namespace Calmelia.CanSnifferModel
                         case CommandTypes.LimitedSend:
                             // Works like the loop form with a single ">" trimmed, so "5>" gives 5
                             // hits.
-                            if (!UInt32.TryParse(commandSyntax.Value.Substring(0, commandSyntax.Value.Length - 1), out commandLimitedHitsNumber))
+                            if (!UInt32.TryParse(commandMatch.Value.Substring(0, commandMatch.Value.Length - 1), out commandLimitedHitsNumber))
                             {
                                 commandLimitedHitsNumber = 1;
 
@@ -113,7 +113,7 @@ namespace Calmelia.CanSnifferModel
 
                     // Only the text after the operator goes to the frame loader, so anything
                     // before the operator is ignored.
-                    str = str.Substring(commandSyntax.Index + commandSyntax.Length);
+                    str = str.Substring(commandMatch.Index + commandMatch.Length);
 
                     if (frameLoader.CreateFrame(str) is FrameCanDataDecorator frameCanData)
                     {

@@ -96,32 +96,32 @@ namespace Calmelia.CanSnifferModel
             // and empty lines dropped, so each remaining line is matched against the filter at the
             // same position.
             Text = text;
-            var frames = text.Replace("\r", "").Split(new string[] { "\n" }, StringSplitOptions.RemoveEmptyEntries);
+            var lines = text.Replace("\r", "").Split(new string[] { "\n" }, StringSplitOptions.RemoveEmptyEntries);
 
             var filtersEnumerator = softwareFiltersManager.Filters.GetEnumerator();
             bool needAddNew = false;
-            foreach (var frame in frames)
+            foreach (var line in lines)
             {
-                if (frame != String.Empty)
+                if (line != String.Empty)
                 {
                     String filterForm = String.Empty,
                            comment = String.Empty;
 
-                    int calc = 0;
-                    bool isUsedTemp = true;
+                    int formStart = 0;
+                    bool isUsed = true;
                     // A leading comment sign marks the filter as unused and is skipped before the
                     // rest of the line is parsed.
-                    if (frame[0] == commentSign)
+                    if (line[0] == commentSign)
                     {
-                        calc = 1;
-                        isUsedTemp = false;
+                        formStart = 1;
+                        isUsed = false;
                     }
 
                     // The form runs up to the next comment sign, and the comment is everything
                     // after that sign. So ";7FF;abs" gives IsUsed false, form "7FF" and comment
                     // "abs", while "123" gives form "123" and an empty comment.
-                    filterForm = new String(frame.Substring(calc).TakeWhile(x => (x != commentSign)).ToArray());
-                    comment = new String(frame.Substring(calc).SkipWhile(x => (x != commentSign)).ToArray());
+                    filterForm = new String(line.Substring(formStart).TakeWhile(x => (x != commentSign)).ToArray());
+                    comment = new String(line.Substring(formStart).SkipWhile(x => (x != commentSign)).ToArray());
 
                     if (comment.Any())
                     {
@@ -133,14 +133,14 @@ namespace Calmelia.CanSnifferModel
                     if (needAddNew || !filtersEnumerator.MoveNext())
                     {
                         needAddNew = true;
-                        softwareFiltersManager.Add(new Filter(filterForm, comment) { IsUsed = isUsedTemp });
+                        softwareFiltersManager.Add(new Filter(filterForm, comment) { IsUsed = isUsed });
                     }
                     else
                     {
                         // Only values that differ are assigned, because each assignment raises
                         // PropertyChanged and makes the manager rebuild all its comparers.
-                        if (isUsedTemp ^ filtersEnumerator.Current.IsUsed)
-                            filtersEnumerator.Current.IsUsed = isUsedTemp;
+                        if (isUsed ^ filtersEnumerator.Current.IsUsed)
+                            filtersEnumerator.Current.IsUsed = isUsed;
 
                         if (filterForm != filtersEnumerator.Current.FilterForm)
                             filtersEnumerator.Current.FilterForm = filterForm;
@@ -156,12 +156,12 @@ namespace Calmelia.CanSnifferModel
             // runs only after the enumeration has finished.
             if (!needAddNew)
             {
-                List<Filter> tempfilters = new List<Filter>();
+                List<Filter> surplusFilters = new List<Filter>();
                 while (filtersEnumerator.MoveNext())
-                    tempfilters.Add(filtersEnumerator.Current);
+                    surplusFilters.Add(filtersEnumerator.Current);
 
-                foreach (var tempFilter in tempfilters)
-                    softwareFiltersManager.Remove(tempFilter);
+                foreach (var surplusFilter in surplusFilters)
+                    softwareFiltersManager.Remove(surplusFilter);
             }
         }
 

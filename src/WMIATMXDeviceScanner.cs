@@ -135,7 +135,7 @@ namespace Calmelia.CanSnifferModel
                                      
 
                         List<CalmeliaSnifferDeviceSpec> coms = new List<CalmeliaSnifferDeviceSpec>();
-                        List<ScannerModule> deviceNames = new List<ScannerModule>();
+                        List<ScannerModule> scanners = new List<ScannerModule>();
                         // Takes the first COM name in the caption, so "Serial Port (COM7)" gives COM7.
                         Regex portRegex = new Regex(@"(COM\d+)");
                         try
@@ -157,7 +157,7 @@ namespace Calmelia.CanSnifferModel
                                                 Match m = portRegex.Match(caption.ToString());
                                                 if (m.Success)
                                                 {
-                                                    deviceNames.Add(new ScannerModule(m.Value, di.baudRate, timeout, di.connectionTimeout, di.deviceType));
+                                                    scanners.Add(new ScannerModule(m.Value, di.baudRate, timeout, di.connectionTimeout, di.deviceType));
                                                     // One probe per entity: later profiles are not
                                                     // checked once one matched and gave a port name.
                                                     break;
@@ -171,7 +171,7 @@ namespace Calmelia.CanSnifferModel
                         catch (ManagementException)
                         {
                             // Reached only when the Plug and Play query throws ManagementException;
-                            // modules collected before the throw stay in deviceNames.
+                            // modules collected before the throw stay in scanners.
                             try
                             {
                                 ManagementObjectSearcher wSearcher = new ManagementObjectSearcher("root\\WMI",
@@ -188,7 +188,7 @@ namespace Calmelia.CanSnifferModel
                                                 object portName = mObject["PortName"];
                                                 if (portName != null)
                                                 {
-                                                    deviceNames.Add(new ScannerModule(portName.ToString(), di.baudRate, timeout, di.connectionTimeout, di.deviceType));
+                                                    scanners.Add(new ScannerModule(portName.ToString(), di.baudRate, timeout, di.connectionTimeout, di.deviceType));
                                                 }
                                             }
                                         }
@@ -202,15 +202,15 @@ namespace Calmelia.CanSnifferModel
                                 string[] ports = SerialPort.GetPortNames();
                                 foreach (DeviceInfo di in OldAvailableDevices)
                                 {
-                                    deviceNames = ports.Where(x => !coms.Exists(y => y.COMName == x)).Select(x => new ScannerModule(x, di.baudRate, timeout, di.connectionTimeout, di.deviceType)).ToList();
-                                    deviceNames.ForEach(x => x.Start());
+                                    scanners = ports.Where(x => !coms.Exists(y => y.COMName == x)).Select(x => new ScannerModule(x, di.baudRate, timeout, di.connectionTimeout, di.deviceType)).ToList();
+                                    scanners.ForEach(x => x.Start());
                                     // Waits on this thread with 1 ms sleeps until every module reports
                                     // ScanningEnded.
-                                    while (deviceNames.Any(x => !x.ScanningEnded))
+                                    while (scanners.Any(x => !x.ScanningEnded))
                                     {
                                         Thread.Sleep(1);
                                     }
-                                    coms.AddRange(deviceNames.Where(x => x.Acknowledge).Select(x => x.CalmeliaDeviceSpec));
+                                    coms.AddRange(scanners.Where(x => x.Acknowledge).Select(x => x.CalmeliaDeviceSpec));
                                 }
                                 // This path publishes its result and clears IsScanning itself,
                                 // returning while still holding the lock.
@@ -223,12 +223,12 @@ namespace Calmelia.CanSnifferModel
 
                         // All probes are started before waiting, and only modules that set Acknowledge
                         // contribute their CalmeliaDeviceSpec.
-                        deviceNames.ForEach(x => x.Start());
-                        while (deviceNames.Any(x => !x.ScanningEnded))
+                        scanners.ForEach(x => x.Start());
+                        while (scanners.Any(x => !x.ScanningEnded))
                         {
                             Thread.Sleep(1);
                         }
-                        coms.AddRange(deviceNames.Where(x => x.Acknowledge).Select(x => x.CalmeliaDeviceSpec));
+                        coms.AddRange(scanners.Where(x => x.Acknowledge).Select(x => x.CalmeliaDeviceSpec));
                         devices = coms;
                     }
                 }
