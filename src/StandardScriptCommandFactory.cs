@@ -5,8 +5,8 @@
  * send a limited number of times, or cyclic send through a StandardSendRunner hooked to the shared
  * cyclic timer. Each command's interval is the difference between its time value and the previous
  * command's. Lines without a valid operator or frame become EmptyCommand entries, so command
- * positions follow script lines. When the script runner reports that it stopped (State None), the runners from the last
- * parse are unhooked and disposed.
+ * positions follow script lines. When the script runner reports that it stopped (State None), the
+ * runners from the last parse are unhooked and disposed.
  */
 using System;
 using System.Collections.Generic;
