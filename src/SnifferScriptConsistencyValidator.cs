@@ -31,12 +31,12 @@ namespace Calmelia.CanSnifferModel
                 // is resent by the final loop.
                 if (frames != null && frames.Count >= 1)
                 {
-                    var frameIntervalScriptConfiguration = frames[0] as FrameScriptConfiguration;
-                    if (frameIntervalScriptConfiguration != null)
+                    var scriptConfiguration = frames[0] as FrameScriptConfiguration;
+                    if (scriptConfiguration != null)
                     {
                         // When several local scripts share a number, only the first one is
                         // validated and resent.
-                        ISnifferSciptableWithValidation snifferScriptable = snifferScriptables.FirstOrDefault(s => s.ScriptNumber == frameIntervalScriptConfiguration.ScriptNumber);
+                        ISnifferSciptableWithValidation snifferScriptable = snifferScriptables.FirstOrDefault(s => s.ScriptNumber == scriptConfiguration.ScriptNumber);
                         if (snifferScriptable != null)
                         {
                             validatedScripts.Add(snifferScriptable);
@@ -50,14 +50,14 @@ namespace Calmelia.CanSnifferModel
                         }
                         else
                         {
-                            if (frameIntervalScriptConfiguration.ScriptStart)
+                            if (scriptConfiguration.ScriptStart)
                             {
                                 // The device is running a script that has no local counterpart, so
                                 // it is overwritten with an empty configuration whose two flags
                                 // are false. This is the same frame Reset sends.
                                 frameLLCSender.Send(new FrameScriptConfiguration(new byte[0],
-                                    frameIntervalScriptConfiguration.CommandType,
-                                    frameIntervalScriptConfiguration.ScriptNumber,
+                                    scriptConfiguration.CommandType,
+                                    scriptConfiguration.ScriptNumber,
                                     false, false));
                             }
                         }

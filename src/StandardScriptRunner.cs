@@ -223,25 +223,25 @@ namespace Calmelia.CanSnifferModel
         /// Prepares the commands after scriptCommand until one that is not an EmptyCommand has been
         /// prepared. Example with [A, Empty, B] and A: offset 1 prepares Empty, then offset 2
         /// prepares B and stops. From the last entry with Loop on, the offset becomes
-        /// -commandCounter, so index 0 comes next; with Loop off nothing is prepared. An unknown
+        /// -commandIndex, so index 0 comes next; with Loop off nothing is prepared. An unknown
         /// command is ignored.
         /// </summary>
         public void PrepareNextCommand(IScriptCommand scriptCommand)
         {
             lock (synchObject)
             {
-                int numberCommandsLeft = 0;
-                if (scriptCommands.Any() && scriptCommandIndexes.TryGetValue(scriptCommand, out int commandCounter))
+                int offset = 0;
+                if (scriptCommands.Any() && scriptCommandIndexes.TryGetValue(scriptCommand, out int commandIndex))
                     do
                     {
-                        if (commandCounter + numberCommandsLeft < scriptCommands.Count - 1)
-                            ++numberCommandsLeft;
+                        if (commandIndex + offset < scriptCommands.Count - 1)
+                            ++offset;
                         else if (loop)
-                            numberCommandsLeft = -commandCounter;
+                            offset = -commandIndex;
                         else
                             break;
-                        scriptCommands[commandCounter + numberCommandsLeft].Prepare();
-                    } while (scriptCommands[commandCounter + numberCommandsLeft] is EmptyCommand);
+                        scriptCommands[commandIndex + offset].Prepare();
+                    } while (scriptCommands[commandIndex + offset] is EmptyCommand);
             }
         }
 
@@ -280,16 +280,16 @@ namespace Calmelia.CanSnifferModel
         {
             foreach (var commandObj in commandQueue.GetConsumingEnumerable())
             {
-                if (commandObj is IScriptCommand && scriptCommandIndexes.TryGetValue(commandObj as ScriptCommand, out var commandCounter))
+                if (commandObj is IScriptCommand && scriptCommandIndexes.TryGetValue(commandObj as ScriptCommand, out var commandIndex))
                 {
                     lock (synchObject)
                     {
                         if (scriptCommands.Any() && State == CommandStates.Executing)
                         {
-                            if (commandCounter < scriptCommands.Count - 1)
+                            if (commandIndex < scriptCommands.Count - 1)
                             {
-                                scriptCommands[commandCounter + 1].Start();
-                                CommandNumber = commandCounter + 1;
+                                scriptCommands[commandIndex + 1].Start();
+                                CommandNumber = commandIndex + 1;
                                 CurrentCommand = scriptCommands[commandNumber];
                             }
                             else

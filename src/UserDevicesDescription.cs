@@ -10,12 +10,12 @@ namespace Calmelia.CanSnifferModel
 {
     public class UserDevicesDescription
     {
-        List<DeviceInfo> portDictionary = new List<DeviceInfo>();
+        List<DeviceInfo> ports = new List<DeviceInfo>();
         public List<DeviceInfo> Ports
         {
             get
             {
-                return portDictionary;
+                return ports;
             }
         }
 
@@ -28,14 +28,14 @@ namespace Calmelia.CanSnifferModel
         {
             if (deviceSpec.DeviceType == SnifferDeviceTypes.SOLROVEL965)
             {
-                var item = portDictionary.FirstOrDefault(x => x.MAC == deviceSpec.SerialNumber);
+                var item = ports.FirstOrDefault(x => x.MAC == deviceSpec.SerialNumber);
                 if (item != null)
                 {
                     deviceSpec.AdditionalDescription = item.Description;
                     return;
                 }
             }
-            var res = portDictionary.FirstOrDefault(x => x.COM == deviceSpec.COMName);
+            var res = ports.FirstOrDefault(x => x.COM == deviceSpec.COMName);
             if (res != null)
             {
                 deviceSpec.AdditionalDescription = res.Description;
